@@ -1,0 +1,6 @@
+using Xilium.CefGlue;
+using XBook.Lib;
+
+namespace XBook.Browser.Local
+{
+}

@@ -1,0 +1,532 @@
+using System;
+using System.Collections.Generic;
+using System.Data;
+using System.Data.SQLite;
+using LitJson;
+using System.Runtime.InteropServices;
+using Xilium.CefGlue;
+using XBook.Lib;
+
+namespace XBook.Plugin
+{
+    public class IxvarioSqlConnection
+    {
+        private SQLiteConnection _conn;
+
+        public SQLiteConnection conn
+        {
+            set
+            {
+                if (value != _conn) _conn = value;
+            }
+            get
+            {
+                return _conn;
+            }
+        }
+
+        IntPtr handle = IntPtr.Zero;
+
+        public IntPtr Handle
+        {
+            set
+            {
+                if (value != handle) handle = value;
+            }
+            get
+            {
+                return handle;
+            }
+        }
+
+        public IxvarioSqlConnection(string databasePath)
+        {
+            handle = Marshal.StringToHGlobalAnsi(databasePath);
+            if (databasePath.Contains("xxtebook"))
+            {
+                _conn = new SQLiteConnection("Data Source=" + databasePath + ";Version=3;");
+                _conn.Open();
+            }
+            else
+            {
+                if (_conn == null)
+                {
+                    _conn = new SQLiteConnection("Data Source=:memory:;Version=3;");
+                    SQLiteConnection diskDB = new SQLiteConnection("Data Source=" + databasePath + ";Version=3;");
+                    diskDB.Open();
+                    _conn.Open();
+                    diskDB.BackupDatabase(_conn, "main", "main", -1, null, 0);
+                    diskDB.Close();
+                }
+            }
+        }
+
+        ~IxvarioSqlConnection()
+        {
+            _conn = null;
+            Marshal.FreeHGlobal(handle);
+        }
+
+        public DataTable Query(string query, params object[] args)
+        {
+            DataTable dataTable = new DataTable();
+            SQLiteCommand sqliteCommand = this._conn.CreateCommand();
+            sqliteCommand.CommandText = query;
+            sqliteCommand.Connection = this._conn;
+            SQLiteDataAdapter sqliteDataAdapter = new SQLiteDataAdapter(sqliteCommand);
+            sqliteDataAdapter.Fill(dataTable);
+            return dataTable;
+        }
+
+        public void Execute(string sql)
+        {
+            SQLiteCommand command = new SQLiteCommand(sql, this._conn);
+            command.Connection = this._conn;
+            command.ExecuteNonQuery();
+        }
+
+        public T Scalar<T>(string query)
+        {
+            SQLiteCommand sqliteCommand = this._conn.CreateCommand();
+            sqliteCommand.CommandText = query;
+            sqliteCommand.Connection = this._conn;
+            sqliteCommand.CommandType = CommandType.Text;
+            return (T)((object)sqliteCommand.ExecuteScalar());
+        }
+    }
+
+    public class Storage : PluginBase
+    {
+
+        private static Dictionary<string, IxvarioSqlConnection> Connections = new Dictionary<string, IxvarioSqlConnection>();
+        private static Dictionary<string, IntPtr> Databases = new Dictionary<string, IntPtr>();
+
+        public static IxvarioSqlConnection GetBookDB(string bookid)
+        {
+            try
+            {
+                if (Connections.ContainsKey(bookid))
+                {
+                    return Connections[bookid];
+                }
+            }
+            catch { }
+            return null;
+        }
+
+        public static void CloseBookDB(string bookid)
+        {
+            try
+            {
+                if (Databases.ContainsKey(bookid))
+                {
+                    IxvarioSqlConnection connection = Connections[bookid];
+                    Connections.Remove(bookid);
+                    connection.conn.Close();
+                    connection.conn.Dispose();
+                }
+            }
+            catch { }
+        }
+
+        public static string GetDbFile(string name, string bookid = null)
+        {
+            if (bookid == "0")
+            {
+                return FileSystem.Combine(FileSystem.WWWPath, "content/" + name + ".db");
+            }
+            else if (string.IsNullOrEmpty(bookid))
+            {
+                return FileSystem.Combine(FileSystem.AppPath, name + ".db");
+            }
+            else
+            {
+                return FileSystem.Combine(FileSystem.BooksDBPath, bookid + ".db");
+            }
+        }
+
+        public static IxvarioSqlConnection openBookDB(string name, string bookid)
+        {
+            try
+            {
+                IxvarioSqlConnection connection = GetBookDB(bookid);
+                if (connection == null)
+                {
+                    connection = new IxvarioSqlConnection(GetDbFile(name,bookid));
+                    Connections.Add(bookid, connection);
+                }
+                return connection;
+            }
+            catch { }
+            return null;
+        }
+
+
+        [Async(false)]
+        public CefV8Value openDatabase(PluginTaskInfo info)
+        {
+            var data = JsonMapper.ToObject(info.Args);
+            if (data.IsArray && data.Count == 4)
+            {
+                string dbname = data[0].ToString();
+                if (Databases.ContainsKey(dbname))
+                {
+                    return CefV8Value.CreateDouble(Databases[dbname].ToInt64());
+                }
+                else
+                {
+                    IxvarioSqlConnection connection = new IxvarioSqlConnection(GetDbFile(dbname));
+                    Connections.Add(dbname, connection);
+                    return CefV8Value.CreateDouble(connection.Handle.ToInt64());
+                }
+            }
+            return CefV8Value.CreateUndefined();
+        }
+
+        [Async(false)]
+        public CefV8Value openBookDatabase(PluginTaskInfo info)
+        {
+            var data = JsonMapper.ToObject(info.Args);
+            if (data.IsArray && data.Count == 5)
+            {
+                string dbname = data[0].ToString();
+                string bookid = data[4].ToString();
+
+                if (Databases.ContainsKey(bookid))
+                {
+                    return CefV8Value.CreateString(string.Format((5 + info.CallbackID.Length + Databases[bookid].ToInt64().ToString().Length + 1)
+                        + " S01 {0} n{1}", info.CallbackID, Databases[bookid].ToInt64()));
+                }
+                else
+                {
+                    string dbfile = GetDbFile(dbname, bookid);
+
+                    IxvarioSqlConnection connection = GetBookDB(bookid);
+                    if (connection == null)
+                    {
+                        connection = new IxvarioSqlConnection(dbfile);
+                        Connections.Add(bookid, connection);
+                    }
+                    return CefV8Value.CreateString(string.Format((5 + info.CallbackID.Length + connection.Handle.ToInt64().ToString().Length + 1)
+                        + " S01 {0} n{1}", info.CallbackID, connection.Handle.ToInt64()));
+                }
+            }
+            return CefV8Value.CreateUndefined();
+        }
+
+
+        [Async(true)]
+        public void executeSql(PluginTaskInfo info)
+        {
+            if (!info.Context.IsValid)
+            {
+                System.Console.WriteLine("context is invalid");
+                return;
+            }
+            info.Context.Enter();
+            CefV8Value val; CefV8Exception ex;
+
+            string msg = "read data error";
+            try
+            {
+
+                var data = JsonMapper.ToObject(info.Args);
+                if (data.IsArray && data.Count == 4)
+                {
+                    msg = "args ok";
+                    IntPtr dbptr = IntPtr.Zero;
+                    string bookid = null;
+                    string query = "";
+                    string execid = "";
+
+                    if (data[0] != null)
+                    {
+                        if (data[0].IsString)
+                        {
+                            bookid = data[0].ToString();
+                            dbptr = Databases[bookid];
+                        }
+                        else if (data[0].IsDouble || data[0].IsInt || data[0].IsLong)
+                        {
+                            dbptr = new IntPtr((long)data[0]);
+                        }
+                    }
+                    if (data[1] != null)
+                    {
+                        if (data[1].IsString)
+                        {
+                            query = data[1].ToString();
+                        }
+                        else if (data[1].IsArray && data[1].Count > 0)
+                        {
+                            query = data[1][0].ToString();
+                        }
+                    }
+
+
+                    if (data[3] != null)
+                    {
+                        execid = data[3].ToString();
+                    }
+
+                    if (dbptr != System.IntPtr.Zero && !string.IsNullOrEmpty(query) && !string.IsNullOrEmpty(execid) && Connections.ContainsKey(bookid))
+                    {
+                        msg = "args checked";
+                        IxvarioSqlConnection db = Connections[bookid];
+                        JsonWriter _jsonwriter = new JsonWriter();
+                        if (string.IsNullOrEmpty(bookid))
+                        {
+                            _jsonwriter.WriteObjectStart();
+                            _jsonwriter.Write(execid, "id");
+                            _jsonwriter.WritePropertyName("data");
+                        }
+                        _jsonwriter.WriteArrayStart();
+                        DataTable dt = db.Query(query);
+                        if (dt != null && dt.Rows.Count > 0)
+                        {
+                            for (int i = 0; i < dt.Rows.Count; i++)
+                            {
+                                _jsonwriter.WriteObjectStart();
+                                for (int j = 0; j < dt.Columns.Count; j++)
+                                {
+                                    object val1 = dt.Rows[i][j];
+                                    if (val1 == null)
+                                    {
+                                        _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is string)
+                                    {
+                                        _jsonwriter.Write((string)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is int)
+                                    {
+                                        _jsonwriter.Write((int)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is float)
+                                    {
+                                        _jsonwriter.Write((double)((float)val1), dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                }
+                                _jsonwriter.WriteObjectEnd();
+                            }
+                        }
+                        _jsonwriter.WriteArrayEnd();
+                        msg = "data ok";
+                        if (string.IsNullOrEmpty(bookid))
+                        {
+                            _jsonwriter.WriteObjectEnd();
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", new object[]
+                            {
+                        info.CallbackID,
+                        Result.OK,
+                        _jsonwriter
+                            }), string.Empty, 0, out val, out ex);
+                        }
+                        else
+                        {
+                            info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').completeQuery('{0}',{1});", new object[]
+                            {
+                        execid,
+                        _jsonwriter
+                            }), string.Empty, 0, out val, out ex);
+                        }
+
+                        info.Context.Exit();
+                        return;
+                    }
+                    if (string.IsNullOrEmpty(bookid))
+                    {
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", new object[]
+                        {
+                                info.CallbackID,
+                                Result.NOT_FOUND_ERR,
+                                "参数错误"
+                        }), string.Empty, 0, out val, out ex);
+                    }
+                    else
+                    {
+                        info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').failQuery('{0}','{1}');", new object[]
+                        {
+                            "参数错误",
+                            execid
+                        }), string.Empty, 0, out val, out ex);
+                    }
+                }
+            }
+            catch (Exception ex2)
+            {
+                Log.log("Storage:Error!" + ex2.Message + "|message:" + msg + "\r\n", "_plugin.txt");
+            }
+            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", new object[]
+            {
+                info.CallbackID,
+                Result.NOT_FOUND_ERR,
+                msg
+            }), string.Empty, 0, out val, out ex);
+            info.Context.Exit();
+        }
+
+        [Async(true)]
+        public void executeSqlExt(PluginTaskInfo info)
+        {
+            if (!info.Context.IsValid)
+            {
+                System.Console.WriteLine("context is invalid");
+                return;
+            }
+            info.Context.Enter();
+            CefV8Value val; CefV8Exception ex;
+
+            string msg = "read data error";
+            try
+            {
+                var data = JsonMapper.ToObject(info.Args);
+                if (data.IsArray && data.Count == 4)
+                {
+                    msg = "args ok";
+                    string bookid = null;
+                    string query = "";
+                    string execid = "";
+                    bookid = data[0].ToString();
+
+                    if (data[1] != null)
+                    {
+                        if (data[1].IsString)
+                        {
+                            query = data[1].ToString();
+                        }
+                        else if (data[1].IsArray && data[1].Count > 0)
+                        {
+                            query = data[1][0].ToString();
+                        }
+                    }
+                    if (data[3] != null)
+                    {
+                        execid = data[3].ToString();
+                    }
+                    if (!string.IsNullOrEmpty(query) && !string.IsNullOrEmpty(execid) && Connections.ContainsKey(bookid))
+                    {
+                        msg = "args checked";
+                        IxvarioSqlConnection db = Connections[bookid];
+                        JsonWriter _jsonwriter = new JsonWriter();
+                        if (string.IsNullOrEmpty(bookid))
+                        {
+                            _jsonwriter.WriteObjectStart();
+                            _jsonwriter.Write(execid, "id");
+                            _jsonwriter.WritePropertyName("data");
+                        }
+                        _jsonwriter.WriteArrayStart();
+                        DataTable dt = db.Query(query);
+                        if (dt != null && dt.Rows.Count > 0)
+                        {
+                            for (int i = 0; i < dt.Rows.Count; i++)
+                            {
+                                _jsonwriter.WriteObjectStart();
+                                for (int j = 0; j < dt.Columns.Count; j++)
+                                {
+                                    object val1 = dt.Rows[i][j];
+                                    if (val1 == null)
+                                    {
+                                        _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is string)
+                                    {
+                                        _jsonwriter.Write((string)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is float)
+                                    {
+                                        _jsonwriter.Write((double)((float)val1), dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is long)
+                                    {
+                                        _jsonwriter.Write((long)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is int)
+                                    {
+                                        _jsonwriter.Write((int)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is short)
+                                    {
+                                        _jsonwriter.Write((int)((short)val1), dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is byte)
+                                    {
+                                        _jsonwriter.Write(((byte)val1).ToString(), dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is double)
+                                    {
+                                        _jsonwriter.Write((double)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                }
+                                _jsonwriter.WriteObjectEnd();
+                            }
+                        }
+                        _jsonwriter.WriteArrayEnd();
+                        msg = "data ok";
+                        if (string.IsNullOrEmpty(bookid))
+                        {
+                            _jsonwriter.WriteObjectEnd();
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", new object[]
+                            {
+                        info.CallbackID,
+                        Result.OK,
+                        _jsonwriter
+                            }), string.Empty, 0, out val, out ex);
+                        }
+                        else
+                        {
+                            info.Context.TryEval(string.Format("window.websql.completeQuery('{0}',{1});", new object[]
+                            {
+                        execid,
+                        _jsonwriter
+                            }), string.Empty, 0, out val, out ex);
+                        }
+
+                        info.Context.Exit();
+                        return;
+                    }
+                    if (string.IsNullOrEmpty(bookid))
+                    {
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", new object[]
+                        {
+                                info.CallbackID,
+                                Result.NOT_FOUND_ERR,
+                                "参数错误"
+                        }), string.Empty, 0, out val, out ex);
+                    }
+                    else
+                    {
+                        info.Context.TryEval(string.Format("window.websql.failQuery('{0}','{1}');", new object[]
+                        {
+                            "参数错误",
+                            execid
+                        }), string.Empty, 0, out val, out ex);
+                    }
+                    info.Context.Exit();
+                    return;
+                }
+            }
+            catch (Exception ex2)
+            {
+                Log.log("Storage:Error!" + ex2.Message + "|message:" + msg + "\r\n", "_err.txt");
+            }
+            info.Context.TryEval(string.Format("console.log('Storage:Error!{0}',{1});", new object[]
+            {
+                msg,info.Args
+            }), string.Empty, 0, out val, out ex);
+            info.Context.Exit();
+        }
+    }
+}
