@@ -272,6 +272,28 @@ namespace AutoUpdate
     }
 
     /// <summary>
+    /// VSTA解决方案信息
+    /// </summary>
+    [XmlRoot("VSTA")] //序列化类名
+    public class VSTA
+    {
+        [XmlElement("Version")]
+        public string Version { get; set; }
+        [XmlElement("Token")]
+        public string Token { get; set; }
+        [XmlElement("ProductName")]
+        public string ProductName { get; set; }
+        [XmlElement("UpdateEnabled")]
+        public string UpdateEnabled { get; set; }
+        [XmlElement("UpdateInterval")]
+        public string UpdateInterval { get; set; }
+        [XmlElement("UpdateIntervalUnits")]
+        public string UpdateIntervalUnits { get; set; }
+        [XmlElement("Url")]
+        public string Url { get; set; }
+    }
+
+    /// <summary>
     /// VSTO安全信息
     /// </summary>
     [XmlRoot("VSTOSecurity")] //序列化类名
