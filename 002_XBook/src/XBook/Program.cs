@@ -8,6 +8,7 @@ using System.Windows.Forms;
 using Xilium.CefGlue;
 using XBook.Browser.Local;
 using XBook.Lib;
+using SplashForm = AutoUpdate.waitForm;
 
 namespace XBook
 {
@@ -33,7 +34,7 @@ namespace XBook
                     weblink = Uri.UnescapeDataString(args[1].Trim('/'));
                     if(weblink.StartsWith("ixvario://"))
                     {
-                        weblink = weblink.Substring(7);
+                        weblink = weblink.Substring(10);
                     }
                 }
                 else

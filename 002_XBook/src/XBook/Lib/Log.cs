@@ -12,7 +12,13 @@ namespace XBook.Lib
         }
         public static void log(String message,String file)
         {
-            
+            // Plugins log from several threads; one append at a time.
+            lock (LogLock)
+            {
+                System.IO.File.AppendAllText(file, message);
+            }
         }
+
+        private static readonly object LogLock = new object();
     }
 }
