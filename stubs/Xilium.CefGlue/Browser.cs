@@ -64,7 +64,10 @@ namespace Xilium.CefGlue
             });
         }
 
-        /// <summary>Loads the url on a thread of its own, calling the handlers in the order Chromium does.</summary>
+        /// <summary>
+        /// Loads the url on a thread of its own, calling the handlers in the order Chromium does;
+        /// once the page's context exists it prints "load: &lt;url&gt; &lt;status&gt;" (0: not fetched).
+        /// </summary>
         internal void Load(string url)
         {
             new Thread(() =>
@@ -72,7 +75,8 @@ namespace Xilium.CefGlue
                 var load = Client.GetLoadHandler();
                 var display = Client.GetDisplayHandler();
                 CefTaskRunner.UI.Run(() => { if (load != null) load.OnLoadingStateChange(this, true, false, false); });
-                string body = CefRuntime.Fetch(this, url);
+                int status;
+                string body = CefRuntime.Fetch(this, url, out status);
                 CefTaskRunner.UI.Run(() =>
                 {
                     if (display == null) return;
@@ -95,6 +99,7 @@ namespace Xilium.CefGlue
                     CefRuntime.NewestContext = context;
                     handler.OnContextCreated(this, frame, context);
                 });
+                Console.WriteLine("load: " + url + " " + status);
                 CefTaskRunner.UI.Run(() => { if (load != null) load.OnLoadingStateChange(this, false, false, false); });
             }) { IsBackground = true, Name = "load " + url }.Start();
         }

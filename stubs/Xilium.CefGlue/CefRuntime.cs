@@ -87,11 +87,12 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>
-        /// Reads the url through its scheme's handler factory and prints "load: &lt;url&gt; &lt;status&gt;".
-        /// Returns the body as text, or null when no factory serves the scheme.
+        /// Reads the url through its scheme's handler factory. Returns the body as text, or null
+        /// when no factory serves the scheme.
         /// </summary>
-        internal static string Fetch(CefBrowser browser, string url)
+        internal static string Fetch(CefBrowser browser, string url, out int status)
         {
+            status = 0;
             CefSchemeHandlerFactory factory;
             int colon = url.IndexOf(':');
             if (colon < 0 || !factories.TryGetValue(url.Substring(0, colon), out factory)) return null;
@@ -108,7 +109,7 @@ namespace Xilium.CefGlue
             var body = new MemoryStream();
             int read;
             while (handler.ReadResponse(body, 65536, out read, callback) && read > 0) { }
-            Console.WriteLine("load: " + url + " " + response.Status);
+            status = response.Status;
             return Encoding.UTF8.GetString(body.ToArray());
         }
 

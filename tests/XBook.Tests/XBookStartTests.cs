@@ -1,0 +1,84 @@
+using System;
+using System.IO;
+using System.IO.Compression;
+using XBook.Lib;
+using Xilium.CefGlue;
+using Xunit;
+
+namespace XBook.Tests
+{
+    [Collection("XBook")]
+    public class XBookStartTests
+    {
+        readonly XBookFixture xbook;
+
+        public XBookStartTests(XBookFixture fixture)
+        {
+            xbook = fixture;
+        }
+
+        [Fact]
+        public void StartShowsTheServedPageWithItsTitleOnceReady()
+        {
+            // Program shows the main form only from its Ready handler.
+            Assert.True(xbook.Main.Visible);
+            Assert.Contains("load: dorvilio://www/index.html 200", xbook.StartOutput);
+            string title = null;
+            xbook.OnUI(() => title = xbook.Main.Text);
+            Assert.Equal("Shelf", title);
+        }
+
+        [Fact]
+        public void FromLinkReachesThePageOnceReady()
+        {
+            Assert.Contains("eval: DORVILIO_openFromExternal('book/7','wechat')", xbook.StartOutput);
+        }
+
+        [Fact]
+        public void FirstStartOfTheDayWritesChkverAndRunsAutoupdate()
+        {
+            Assert.True(File.Exists(FileSystem.CombineDataPath("chkver")));
+            // autoupdate.exe from the working folder runs its UpdateList.xml, which deletes the package.
+            XBookFixture.WaitUntil(() => Directory.Exists(xbook.UpdatePackage) ? null : "gone");
+        }
+
+        [Fact]
+        public void MissingFileIsAnswered404()
+        {
+            XBookFixture.Call("click dorvilio://www/missing.html", "load: dorvilio://www/missing.html 404");
+            XBookFixture.Call("click dorvilio://www/index.html", "load: dorvilio://www/index.html 200");
+        }
+
+        [Fact]
+        public void EpubLinkClickReachesDownloadManager()
+        {
+            const string url = "http://updates.example/books/clicked.epub";
+            Assert.Equal("click: " + url + " cancelled", CefRuntime.Page("click " + url));
+            XBookFixture.WaitUntil(() => DownloadManager.get(DownloadManager.SHA1(url)) == "null" ? null : "added");
+        }
+
+        static string Package(params string[] entries)
+        {
+            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pak");
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+                foreach (var entry in entries)
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                        writer.Write("<html>" + entry + "</html>");
+            return path;
+        }
+
+        [Fact]
+        public void UpgradeFormAppliesThePackageAndRefusesOneLeavingTheFolder()
+        {
+            string good = Package("assets/www/upgraded.html"), bad = Package("assets/www/ok.html", "../escaped.html");
+            xbook.OnUI(() => new UpgradeForm(good).ShowDialog());
+            Assert.Equal("<html>assets/www/upgraded.html</html>", File.ReadAllText(Path.Combine(FileSystem.WWWPath, "upgraded.html")));
+            Assert.False(File.Exists(good));
+
+            xbook.OnUI(() => new UpgradeForm(bad).ShowDialog());
+            Assert.True(File.Exists(bad));
+            Assert.False(File.Exists(Path.Combine(FileSystem.WWWPath, "ok.html")));
+            Assert.False(File.Exists(Path.Combine(FileSystem.AppDataPath, "..", "escaped.html")));
+        }
+    }
+}
