@@ -22,7 +22,14 @@ namespace Xilium.CefGlue
     {
         static CefApp app;
         static readonly Dictionary<string, CefSchemeHandlerFactory> factories = new Dictionary<string, CefSchemeHandlerFactory>(StringComparer.OrdinalIgnoreCase);
-        internal static CefV8Context NewestContext;
+        static readonly List<CefV8Context> contexts = new List<CefV8Context>();
+
+        /// <summary>The newest context of a browser that is still open.</summary>
+        internal static CefV8Context NewestContext
+        {
+            get { lock (contexts) return contexts.LastOrDefault(c => c.IsValid); }
+            set { lock (contexts) contexts.Add(value); }
+        }
         static Thread inputReader;
 
         internal static CefRenderProcessHandler RenderProcessHandler
@@ -39,7 +46,7 @@ namespace Xilium.CefGlue
         {
             app = application;
             factories.Clear();
-            NewestContext = null;
+            lock (contexts) contexts.Clear();
             var control = new Control();
             control.CreateControl();
             CefTaskRunner.UI = new CefTaskRunner(control);

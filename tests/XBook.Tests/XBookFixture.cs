@@ -122,6 +122,39 @@ namespace XBook.Tests
             return WaitFor(start, text);
         }
 
+        public static string Quote(string text)
+        {
+            return "\"" + text.Replace("\\", "\\\\").Replace("\"", "\\\"") + "\"";
+        }
+
+        /// <summary>A page's prompt(args, 'gap:[service,action,callbackId]'), waiting for the output to hold expect.</summary>
+        public static string Prompt(string service, string action, string callbackId, string args, string expect)
+        {
+            return Call("prompt [" + Quote(args) + "," + Quote("gap:[\"" + service + "\",\"" + action + "\",\"" + callbackId + "\"]") + "]", expect);
+        }
+
+        /// <summary>The main page opens xxtebook.db, as its script does on load; returns the prompt's answer.</summary>
+        public static string OpenAppDatabase()
+        {
+            return CefRuntime.Page("prompt [" + Quote("[\"xxtebook\",\"1.0\",\"xxtebook\",1000]") + "," + Quote("gap:[\"Storage\",\"openDatabase\",\"db0\"]") + "]");
+        }
+
+        /// <summary>A zip whose entries hold their own names as text.</summary>
+        public static string Zip(string path, params string[] entries)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var zip = System.IO.Compression.ZipFile.Open(path, System.IO.Compression.ZipArchiveMode.Create))
+                foreach (var entry in entries)
+                    using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
+                        writer.Write("<html>" + entry + "</html>");
+            return path;
+        }
+
+        public T OnUI<T>(Func<T> func)
+        {
+            return (T)Main.Invoke(func);
+        }
+
         public void OnUI(Action action)
         {
             Main.Invoke(action);

@@ -1,6 +1,5 @@
 using System;
 using System.IO;
-using System.IO.Compression;
 using XBook.Lib;
 using Xilium.CefGlue;
 using Xunit;
@@ -57,20 +56,11 @@ namespace XBook.Tests
             XBookFixture.WaitUntil(() => DownloadManager.get(DownloadManager.SHA1(url)) == "null" ? null : "added");
         }
 
-        static string Package(params string[] entries)
-        {
-            string path = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + ".pak");
-            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
-                foreach (var entry in entries)
-                    using (var writer = new StreamWriter(zip.CreateEntry(entry).Open()))
-                        writer.Write("<html>" + entry + "</html>");
-            return path;
-        }
-
         [Fact]
         public void UpgradeFormAppliesThePackageAndRefusesOneLeavingTheFolder()
         {
-            string good = Package("assets/www/upgraded.html"), bad = Package("assets/www/ok.html", "../escaped.html");
+            string temp = Path.GetTempPath() + Guid.NewGuid().ToString("N");
+            string good = XBookFixture.Zip(temp + "good.pak", "assets/www/upgraded.html"), bad = XBookFixture.Zip(temp + "bad.pak", "assets/www/ok.html", "../escaped.html");
             xbook.OnUI(() => new UpgradeForm(good).ShowDialog());
             Assert.Equal("<html>assets/www/upgraded.html</html>", File.ReadAllText(Path.Combine(FileSystem.WWWPath, "upgraded.html")));
             Assert.False(File.Exists(good));

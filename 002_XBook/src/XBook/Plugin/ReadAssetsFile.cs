@@ -48,6 +48,8 @@ namespace XBook.Plugin
 
             string msg = "read data error";
             var json = JsonMapper.ToObject(info.Args);
+            // Pages send their arguments as an array (LitJson reads no bare string); the path is its first item.
+            if (json.IsArray && json.Count > 0) json = json[0];
             if (json.IsString)
             {
                 msg = "args ok";

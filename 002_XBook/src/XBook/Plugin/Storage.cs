@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SQLite;
+using System.Linq;
 using LitJson;
 using System.Runtime.InteropServices;
 using Xilium.CefGlue;
@@ -177,6 +178,7 @@ namespace XBook.Plugin
                 {
                     IxvarioSqlConnection connection = new IxvarioSqlConnection(GetDbFile(dbname));
                     Connections.Add(dbname, connection);
+                    Databases.Add(dbname, connection.Handle);
                     return CefV8Value.CreateDouble(connection.Handle.ToInt64());
                 }
             }
@@ -207,6 +209,7 @@ namespace XBook.Plugin
                         connection = new IxvarioSqlConnection(dbfile);
                         Connections.Add(bookid, connection);
                     }
+                    Databases[bookid] = connection.Handle;
                     return CefV8Value.CreateString(string.Format((5 + info.CallbackID.Length + connection.Handle.ToInt64().ToString().Length + 1)
                         + " S01 {0} n{1}", info.CallbackID, connection.Handle.ToInt64()));
                 }
@@ -236,6 +239,7 @@ namespace XBook.Plugin
                     msg = "args ok";
                     IntPtr dbptr = IntPtr.Zero;
                     string bookid = null;
+                    string dbname = null;
                     string query = "";
                     string execid = "";
 
@@ -245,10 +249,12 @@ namespace XBook.Plugin
                         {
                             bookid = data[0].ToString();
                             dbptr = Databases[bookid];
+                            dbname = bookid;
                         }
                         else if (data[0].IsDouble || data[0].IsInt || data[0].IsLong)
                         {
                             dbptr = new IntPtr((long)data[0]);
+                            dbname = Databases.FirstOrDefault(d => d.Value == dbptr).Key;
                         }
                     }
                     if (data[1] != null)
@@ -269,10 +275,10 @@ namespace XBook.Plugin
                         execid = data[3].ToString();
                     }
 
-                    if (dbptr != System.IntPtr.Zero && !string.IsNullOrEmpty(query) && !string.IsNullOrEmpty(execid) && Connections.ContainsKey(bookid))
+                    if (dbptr != System.IntPtr.Zero && !string.IsNullOrEmpty(query) && !string.IsNullOrEmpty(execid) && dbname != null && Connections.ContainsKey(dbname))
                     {
                         msg = "args checked";
-                        IxvarioSqlConnection db = Connections[bookid];
+                        IxvarioSqlConnection db = Connections[dbname];
                         JsonWriter _jsonwriter = new JsonWriter();
                         if (string.IsNullOrEmpty(bookid))
                         {
