@@ -41,10 +41,10 @@ namespace XBook.Tests
         public void StorageAnswersAPageQueryOnTheAppDatabase()
         {
             Assert.Matches("^return: \"\\d+ S01 db0 n\\d+\"$", OpenAppDatabase());
-            string output = Prompt("Storage", "executeSql", "s1", "[\"select title from book order by id\",[],\"q1\"]", "completeQuery('q1'");
+            string output = Prompt("Storage", "executeSql", "s1", "[\"select title from book where id <= 2 order by id\",[],\"q1\"]", "completeQuery('q1'");
             Assert.Contains("eval: window.cordova.require('cordova/plugin/android/storage').completeQuery('q1',[{\"title\":\"first\"},{\"title\":\"second\"}]);", output);
 
-            output = Prompt("Storage", "executeSqlExt", "w1", "[\"select id, title from book order by id\",[],\"w1\"]", "completeQuery('w1'");
+            output = Prompt("Storage", "executeSqlExt", "w1", "[\"select id, title from book where id <= 2 order by id\",[],\"w1\"]", "completeQuery('w1'");
             Assert.Contains("eval: window.websql.completeQuery('w1',[{\"id\":1,\"title\":\"first\"},{\"id\":2,\"title\":\"second\"}]);", output);
 
             output = Prompt("Storage", "executeSql", "s2", "[\"\",[],\"q2\"]", "failQuery(");

@@ -36,6 +36,8 @@ namespace XBook.Tests
         public static readonly Capture Output = new Capture();
         public readonly string WorkDir = Path.Combine(Path.GetTempPath(), "xbook-" + Guid.NewGuid().ToString("N"));
         public readonly string UpdatePackage;
+        public readonly string ServerData = Path.Combine(Path.GetTempPath(), "server-" + Guid.NewGuid().ToString("N"));
+        readonly System.Net.HttpListener server;
         public readonly string StartOutput;
         public readonly MainForm Main;
         readonly Thread ui;
@@ -57,6 +59,16 @@ namespace XBook.Tests
             Directory.CreateDirectory(UpdatePackage);
             File.WriteAllText(Path.Combine(WorkDir, "UpdateList.xml"), "<AutoUpdater><Version>1.0</Version><Packages><PPT>" + UpdatePackage + "</PPT></Packages></AutoUpdater>");
             Environment.CurrentDirectory = WorkDir;
+
+            // The update and avatar servers' stand-in, reached through the proxy setting.
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            foreach (var folder in new[] { "settings", "databases", "audios", "books" })
+                Directory.CreateDirectory(Path.Combine(ServerData, folder));
+            server = UpdateServer.Server.Start(ServerData, port);
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
 
             var program = typeof(MainForm).Assembly.EntryPoint;
             ui = new Thread(() =>
@@ -164,6 +176,7 @@ namespace XBook.Tests
         {
             OnUI(Main.Close);
             ui.Join(30000);
+            server.Stop();
             Environment.CurrentDirectory = Path.GetTempPath();
         }
     }

@@ -35,11 +35,6 @@ namespace XBook
             IntPtr handle = _browser.Handle;
         }
 
-        public CefBrowser Browser
-        {
-            get { return _browser.Browser; }
-        }
-
         public void ProcessWeblink(string weblink)
         {
             var message = CefProcessMessage.Create("weblink");

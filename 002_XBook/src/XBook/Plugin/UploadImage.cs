@@ -40,7 +40,7 @@ namespace XBook.Plugin
                     if (data.Count == 4)
                     {
                         /**本机的路径*/
-                        string img = data[0].ToString().Replace("file///","").Replace("/","\\");
+                        string img = data[0].ToString().Replace("file:///","").Replace("/","\\");
                         string esb = data[1].ToString();
                         string userid = data[2].ToString();
                         string uuid = data[3].ToString();

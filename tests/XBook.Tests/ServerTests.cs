@@ -1,0 +1,158 @@
+using System;
+using System.Data;
+using System.Drawing;
+using System.Drawing.Imaging;
+using System.IO;
+using System.IO.Compression;
+using System.Linq;
+using System.Threading;
+using XBook.Browser;
+using XBook.Lib;
+using XBook.Plugin;
+using Xilium.CefGlue;
+using Xunit;
+using static XBook.Tests.XBookFixture;
+
+namespace XBook.Tests
+{
+    /// <summary>The jobs that reach updates.example and api.example, against the stand-in server.</summary>
+    [Collection("XBook")]
+    public class ServerTests
+    {
+        readonly XBookFixture xbook;
+
+        public ServerTests(XBookFixture fixture)
+        {
+            xbook = fixture;
+            OpenAppDatabase();
+        }
+
+        string Data(string path)
+        {
+            string full = Path.Combine(xbook.ServerData, path);
+            Directory.CreateDirectory(Path.GetDirectoryName(full));
+            return full;
+        }
+
+        static void ZipText(string path, string name, string text)
+        {
+            File.Delete(path);
+            using (var zip = ZipFile.Open(path, ZipArchiveMode.Create))
+            using (var writer = new StreamWriter(zip.CreateEntry(name).Open()))
+                writer.Write(text);
+        }
+
+        static string Setting(string name)
+        {
+            return Storage.GetBookDB("0").Scalar<string>("select value from setting where name='" + name + "'");
+        }
+
+        static byte[] RandomFile(string path, int length)
+        {
+            var bytes = new byte[length];
+            new Random(length).NextBytes(bytes);
+            File.WriteAllBytes(path, bytes);
+            return bytes;
+        }
+
+        static string DownloadArgs(string id)
+        {
+            return "[" + Quote("{\"id\":\"" + id + "\",\"url\":\"http://updates.example/books/" + id + ".ebook\",\"novelTitle\":\"T\",\"type\":\"1\",\"intro\":\"I\"}") + "]";
+        }
+
+        [Fact]
+        public void CheckWebVersionFetchesOnlyANewerWebBundle()
+        {
+            string pak = FileSystem.CombineAppPath("upgrade.pak");
+            File.Delete(pak);
+            File.WriteAllText(Data("settings/webversion"), "5");
+            XBookFixture.Zip(Data("stores/webversion/www.zip"), "assets/www/index.html");
+            var browser = xbook.OnUI(() => ((WebBrowserBase)xbook.Main.Controls[0]).Browser);
+
+            browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
+            WaitUntil(() => Setting("webversion") == "5" ? "updated" : null);
+            Assert.True(new ZipArchive(File.OpenRead(pak)).Entries.Any(e => e.FullName == "assets/www/index.html"));
+            File.Delete(pak);
+
+            int start = Output.Length;
+            browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
+            WaitFor(start, "setting/getsetting");
+            Thread.Sleep(1000);
+            Assert.False(File.Exists(pak));
+        }
+
+        [Fact]
+        public void StartupAppliesTheBookAudioAndAppUpdates()
+        {
+            ZipText(Data("databases/2.zip"), "db.sql", "insert into `app` values (1,'a','0','x')$$insert into `app` values (2,'b','1','y')$$");
+            ZipText(Data("audios/2.zip"), "db.sql", "insert into audio values (1,'s')$$insert into audio values (2,'t')");
+            Directory.CreateDirectory(Path.Combine(FileSystem.WWWPath, "content", "version"));
+            File.WriteAllText(Path.Combine(FileSystem.WWWPath, "content", "version", "2.0"), "insert into book values (3,'third')");
+
+            string output = Prompt("XxtebookInit", "startup", "st1", "[]", "('st1'");
+            Assert.Contains("eval: window.cordova.callbackSuccess('st1',{status:1,keepCallback:false,message:'{\"book\":{\"success\":\"1\",\"sqlNum\":\"1\"},\"audio\":{\"success\":\"1\",\"sqlNum\":\"2\"}}'});", output);
+            var db = Storage.GetBookDB("0");
+            Assert.Equal(2, db.Query("select * from app").Rows.Count);
+            Assert.Equal(2, db.Query("select * from audio").Rows.Count);
+            Assert.Equal(1, db.Query("select * from book where id=3").Rows.Count);
+            Assert.Equal(new[] { "2", "2", "2.0" }, new[] { Setting("bookVersion"), Setting("audioVersion"), Setting("version") });
+        }
+
+        [Fact]
+        public void UploadSendsTheAvatarResizedAndReportsTheServersError()
+        {
+            using (var image = new Bitmap(400, 300)) image.Save(Path.Combine(xbook.WorkDir, "avatar.png"), ImageFormat.Png);
+            string output = Prompt("UploadImage", "uploadAction", "up1", "[\"file:///avatar.png\",\"esb\",\"u7\",\"uuid\"]", "('up1'");
+            Assert.Contains("eval: window.cordova.callbackSuccess('up1',{status:1,keepCallback:false,message:{\"url\":\"http://api.example/avatars/u7.jpg\"}});", output);
+            using (var stored = Image.FromFile(Data("avatars/u7.jpg")))
+                Assert.Equal(new Size(190, 190), stored.Size);
+
+            // No image to send: the server answers code 2000 with its error.
+            File.Delete(Path.Combine(FileSystem.WWWPath, "brain.jpg"));
+            output = Prompt("UploadImage", "uploadAction", "up2", "[\"file:///missing.png\",\"esb\",\"u8\",\"uuid\"]", "('up2'");
+            Assert.Contains("eval: window.cordova.callbackError('up2',{status:9,keepCallback:false,message:'没有上传的图片'});", output);
+        }
+
+        [Fact]
+        public void DownloadReportsProgressAndResumesAPausedDownload()
+        {
+            byte[] small = RandomFile(Data("books/d1.ebook"), 300000);
+            string output = Prompt("DownloadPlugin", "download", "dl1", DownloadArgs("d1"), "callbackSuccess('dl1',{status:1,keepCallback:true,message:{\"progress\":");
+            string book = Path.Combine(FileSystem.BooksPath, "d1.ebook");
+            WaitUntil(() => File.Exists(book) ? "done" : null);
+            Assert.Equal(small, File.ReadAllBytes(book));
+
+            byte[] large = RandomFile(Data("books/d2.ebook"), 16 << 20);
+            Prompt("DownloadPlugin", "download", "dl2", DownloadArgs("d2"), "callbackSuccess('dl2',{status:1,keepCallback:true");
+            Prompt("DownloadPlugin", "pause", "dl3", "[]", "callbackSuccess('dl3'");
+            string partial = Path.Combine(FileSystem.BooksPath, "d2.ebook.partial");
+            long paused = WaitUntil(() =>
+            {
+                long length = new FileInfo(partial).Length;
+                Thread.Sleep(500);
+                return new FileInfo(partial).Length == length ? (object)length : null;
+            }) is long l ? l : 0;
+            Assert.InRange(paused, 1, large.Length - 1);
+
+            Prompt("DownloadPlugin", "download", "dl4", DownloadArgs("d2"), "callbackSuccess('dl4'");
+            string resumed = Path.Combine(FileSystem.BooksPath, "d2.ebook");
+            WaitUntil(() => File.Exists(resumed) ? "done" : null);
+            Assert.Equal(large, File.ReadAllBytes(resumed));
+        }
+
+        [Fact]
+        public void DownloadManagerAddKeepsOneTaskPerUrlUpToMaxTasks()
+        {
+            Func<int, string> url = i => "http://updates.example/books/m" + i + ".epub";
+            Assert.Equal(DownloadManager.SHA1(url(0)), DownloadManager.add("m0", url(0)));
+            Assert.Equal("1", DownloadManager.add("m0", url(0)));
+            int added = 1;
+            string result;
+            while ((result = DownloadManager.add("m", url(added))) != "2")
+            {
+                Assert.Equal(DownloadManager.SHA1(url(added)), result);
+                Assert.True(++added < DownloadManager.MAX_TASKS);
+            }
+        }
+    }
+}
