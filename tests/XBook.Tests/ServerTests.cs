@@ -1,10 +1,8 @@
 using System;
-using System.Data;
 using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Threading;
 using XBook.Browser;
 using XBook.Lib;
@@ -71,7 +69,8 @@ namespace XBook.Tests
 
             browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
             WaitUntil(() => Setting("webversion") == "5" ? "updated" : null);
-            Assert.True(new ZipArchive(File.OpenRead(pak)).Entries.Any(e => e.FullName == "assets/www/index.html"));
+            using (var zip = ZipFile.OpenRead(pak))
+                Assert.Contains(zip.Entries, e => e.FullName == "assets/www/index.html");
             File.Delete(pak);
 
             int start = Output.Length;
@@ -126,12 +125,12 @@ namespace XBook.Tests
             Prompt("DownloadPlugin", "download", "dl2", DownloadArgs("d2"), "callbackSuccess('dl2',{status:1,keepCallback:true");
             Prompt("DownloadPlugin", "pause", "dl3", "[]", "callbackSuccess('dl3'");
             string partial = Path.Combine(FileSystem.BooksPath, "d2.ebook.partial");
-            long paused = WaitUntil(() =>
+            long paused = (long)WaitUntil(() =>
             {
                 long length = new FileInfo(partial).Length;
                 Thread.Sleep(500);
                 return new FileInfo(partial).Length == length ? (object)length : null;
-            }) is long l ? l : 0;
+            });
             Assert.InRange(paused, 1, large.Length - 1);
 
             Prompt("DownloadPlugin", "download", "dl4", DownloadArgs("d2"), "callbackSuccess('dl4'");
