@@ -39,26 +39,19 @@ namespace Xilium.CefGlue
 
     public sealed class CefCommandLine
     {
-        internal readonly List<string> Switches = new List<string>();
-        public void AppendSwitch(string name) { Switches.Add(name); }
+        public void AppendSwitch(string name) { }
     }
 
     public sealed class CefSchemeRegistrar
     {
-        internal readonly List<string> Schemes = new List<string>();
-        public bool AddCustomScheme(string schemeName, bool isStandard, bool isLocal, bool isDisplayIsolated, bool isSecure, bool isCorsEnabled)
-        {
-            Schemes.Add(schemeName);
-            return true;
-        }
+        public bool AddCustomScheme(string schemeName, bool isStandard, bool isLocal, bool isDisplayIsolated, bool isSecure, bool isCorsEnabled) { return true; }
     }
 
     public sealed class CefCookieManager
     {
         static readonly CefCookieManager global = new CefCookieManager();
-        internal string[] Schemes = new string[0];
         public static CefCookieManager GetGlobal(object callback) { return global; }
-        public void SetSupportedSchemes(string[] schemes, object callback) { Schemes = schemes; }
+        public void SetSupportedSchemes(string[] schemes, object callback) { }
     }
 
     public sealed class CefBrowserSettings { }
@@ -72,9 +65,8 @@ namespace Xilium.CefGlue
     public sealed class CefWindowInfo
     {
         public static CefWindowInfo Create() { return new CefWindowInfo(); }
-        public IntPtr ParentHandle { get; private set; }
-        public CefRectangle Bounds { get; private set; }
-        public void SetAsChild(IntPtr parentHandle, CefRectangle rect) { ParentHandle = parentHandle; Bounds = rect; }
+        /// <summary>There is no native window to place.</summary>
+        public void SetAsChild(IntPtr parentHandle, CefRectangle rect) { }
     }
 
     public sealed class CefListValue

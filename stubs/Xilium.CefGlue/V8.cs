@@ -29,9 +29,6 @@ namespace Xilium.CefGlue
         public static CefV8Value CreateObject(object accessor, object interceptor) { return new CefV8Value { kind = Kind.Object }; }
         public static CefV8Value CreateFunction(string name, CefV8Handler handler) { return new CefV8Value { kind = Kind.Function, functionName = name, handler = handler }; }
 
-        public bool IsUndefined { get { return kind == Kind.Undefined; } }
-        public bool IsString { get { return kind == Kind.String; } }
-
         /// <summary>As in V8's API, a value that is not a string gives an empty string.</summary>
         public string GetStringValue() { return kind == Kind.String ? stringValue : string.Empty; }
 

@@ -22,16 +22,6 @@ namespace XBook.Tests
             OpenAppDatabase();
         }
 
-        static void CreateDatabase(string path, string sql)
-        {
-            Directory.CreateDirectory(Path.GetDirectoryName(path));
-            using (var conn = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
-            {
-                conn.Open();
-                new SQLiteCommand(sql, conn).ExecuteNonQuery();
-            }
-        }
-
         static string BookArgs(string id)
         {
             return "[" + Quote("{\"id\":\"" + id + "\",\"url\":\"http://updates.example/" + id + "\",\"novelTitle\":\"T\",\"type\":\"1\",\"intro\":\"I\",\"audio\":\"a\"}") + "]";

@@ -87,17 +87,24 @@ namespace XBook.Tests
         {
             string path = Path.Combine(FileSystem.WWWPath, "content", "xxtebook.db");
             File.Delete(path);
-            using (var conn = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
-            {
-                conn.Open();
-                new SQLiteCommand(
+            CreateDatabase(path,
                     "create table setting (name text, value text);" +
                     "insert into setting values ('webversion','3'),('version','1.0'),('audioVersion','1'),('bookVersion','1');" +
                     "create table Stackroom (apkId text, theTitle text, download text, type text, intro text, downloadTime text, isDownload text, pathType text, userId text, opentime text, audio text);" +
                     "create table app (id integer, name text, free text, other text);" +
                     "create table audio (id integer, name text);" +
                     "create table book (id integer, title text);" +
-                    "insert into book values (1,'first'),(2,'second');", conn).ExecuteNonQuery();
+                    "insert into book values (1,'first'),(2,'second');");
+        }
+
+        /// <summary>Runs the SQL on the database at path, creating it when missing.</summary>
+        public static void CreateDatabase(string path, string sql)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var conn = new SQLiteConnection("Data Source=" + path + ";Version=3;"))
+            {
+                conn.Open();
+                new SQLiteCommand(sql, conn).ExecuteNonQuery();
             }
         }
 
@@ -142,13 +149,18 @@ namespace XBook.Tests
         /// <summary>A page's prompt(args, 'gap:[service,action,callbackId]'), waiting for the output to hold expect.</summary>
         public static string Prompt(string service, string action, string callbackId, string args, string expect)
         {
-            return Call("prompt [" + Quote(args) + "," + Quote("gap:[\"" + service + "\",\"" + action + "\",\"" + callbackId + "\"]") + "]", expect);
+            return Call(PromptLine(service, action, callbackId, args), expect);
+        }
+
+        static string PromptLine(string service, string action, string callbackId, string args)
+        {
+            return "prompt [" + Quote(args) + "," + Quote("gap:[\"" + service + "\",\"" + action + "\",\"" + callbackId + "\"]") + "]";
         }
 
         /// <summary>The main page opens xxtebook.db, as its script does on load; returns the prompt's answer.</summary>
         public static string OpenAppDatabase()
         {
-            return CefRuntime.Page("prompt [" + Quote("[\"xxtebook\",\"1.0\",\"xxtebook\",1000]") + "," + Quote("gap:[\"Storage\",\"openDatabase\",\"db0\"]") + "]");
+            return CefRuntime.Page(PromptLine("Storage", "openDatabase", "db0", "[\"xxtebook\",\"1.0\",\"xxtebook\",1000]"));
         }
 
         /// <summary>A zip whose entries hold their own names as text.</summary>
