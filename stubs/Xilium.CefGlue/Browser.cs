@@ -98,6 +98,7 @@ namespace Xilium.CefGlue
                     var context = new CefV8Context(this, frame);
                     CefRuntime.NewestContext = context;
                     handler.OnContextCreated(this, frame, context);
+                    CefRuntime.PlayHeld();
                 });
                 Console.WriteLine("load: " + url + " " + status);
                 CefTaskRunner.UI.Run(() => { if (load != null) load.OnLoadingStateChange(this, false, false, false); });

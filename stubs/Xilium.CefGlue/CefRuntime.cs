@@ -6,6 +6,8 @@
 // The page's part is played on standard input: a line "<dotted path> <JSON array>" calls the
 // function at that path in the newest context's global object and prints "return: <value>";
 // "click <url>" plays a link click in the newest browser. Page(line) does the same for tests.
+// Lines given before the first page's context exists are held and played, in order, once it has
+// been created and before that load's end is reported, as the page's inline script runs.
 using System;
 using System.Collections;
 using System.Collections.Generic;
@@ -31,6 +33,7 @@ namespace Xilium.CefGlue
             set { lock (contexts) contexts.Add(value); }
         }
         static Thread inputReader;
+        static List<string> held = new List<string>();
 
         internal static CefRenderProcessHandler RenderProcessHandler
         {
@@ -129,10 +132,13 @@ namespace Xilium.CefGlue
 
         /// <summary>
         /// Plays one line of the page's part on the renderer thread and returns what it printed:
-        /// "return: &lt;value&gt;" for a call, "click: &lt;url&gt; cancelled|loading" for a click.
+        /// "return: &lt;value&gt;" for a call, "click: &lt;url&gt; cancelled|loading" for a click;
+        /// null for a line held until the first page's context exists.
         /// </summary>
         public static string Page(string line)
         {
+            lock (contexts)
+                if (held != null) { held.Add(line); return null; }
             string result = null;
             int space = line.IndexOf(' ');
             string head = space < 0 ? line : line.Substring(0, space);
@@ -165,6 +171,14 @@ namespace Xilium.CefGlue
             });
             Console.WriteLine(result);
             return result;
+        }
+
+        /// <summary>Plays the lines held until the first page's context was created.</summary>
+        internal static void PlayHeld()
+        {
+            List<string> lines;
+            lock (contexts) { lines = held; held = null; }
+            if (lines != null) foreach (var line in lines) Page(line);
         }
 
         static CefV8Value ToV8(object item)

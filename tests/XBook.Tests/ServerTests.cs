@@ -61,18 +61,14 @@ namespace XBook.Tests
         [Fact]
         public void CheckWebVersionFetchesOnlyANewerWebBundle()
         {
+            // The start fetched the server's newer bundle (webversion 5 over 3), once the page opened xxtebook.
             string pak = FileSystem.CombineAppPath("upgrade.pak");
-            File.Delete(pak);
-            File.WriteAllText(Data("settings/webversion"), "5");
-            XBookFixture.Zip(Data("stores/webversion/www.zip"), "assets/www/index.html");
-            var browser = xbook.OnUI(() => ((WebBrowserBase)xbook.Main.Controls[0]).Browser);
-
-            browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
             WaitUntil(() => Setting("webversion") == "5" ? "updated" : null);
             using (var zip = ZipFile.OpenRead(pak))
                 Assert.Contains(zip.Entries, e => e.FullName == "assets/www/index.html");
             File.Delete(pak);
 
+            var browser = xbook.OnUI(() => ((WebBrowserBase)xbook.Main.Controls[0]).Browser);
             int start = Output.Length;
             browser.SendProcessMessage(CefProcessId.Renderer, CefProcessMessage.Create("check_web_version"));
             WaitFor(start, "setting/getsetting");

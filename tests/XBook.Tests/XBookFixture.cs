@@ -70,6 +70,12 @@ namespace XBook.Tests
             server = UpdateServer.Server.Start(ServerData, port);
             System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
 
+            // A newer web bundle on the server, which the start fetches once the page has opened xxtebook.
+            File.Delete(FileSystem.CombineAppPath("upgrade.pak"));
+            File.WriteAllText(Path.Combine(ServerData, "settings", "webversion"), "5");
+            Zip(Path.Combine(ServerData, "stores", "webversion", "www.zip"), "assets/www/index.html");
+            OpenAppDatabase();
+
             var program = typeof(MainForm).Assembly.EntryPoint;
             ui = new Thread(() =>
             {
@@ -157,7 +163,7 @@ namespace XBook.Tests
             return "prompt [" + Quote(args) + "," + Quote("gap:[\"" + service + "\",\"" + action + "\",\"" + callbackId + "\"]") + "]";
         }
 
-        /// <summary>The main page opens xxtebook.db, as its script does on load; returns the prompt's answer.</summary>
+        /// <summary>The main page opens xxtebook.db, as its script does on load; returns the prompt's answer (null while held for the first page).</summary>
         public static string OpenAppDatabase()
         {
             return CefRuntime.Page(PromptLine("Storage", "openDatabase", "db0", "[\"xxtebook\",\"1.0\",\"xxtebook\",1000]"));
