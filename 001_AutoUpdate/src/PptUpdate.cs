@@ -33,16 +33,18 @@ namespace AutoUpdate
         /// <param name="temPath">temp Path the value of Registry before</param>
         public static void ReStructPPTReg(string temPath)
         {
-            // The steps run in order inside one try. If deleting the temp package throws, for
-            // example because the folder is already gone, the cache delete, clear and rewrite are
-            // all skipped and the error is only logged.
+            // The steps run in order inside one try. A temp package that is already gone is
+            // passed over. If deleting it throws, for example because the folder is locked, the
+            // cache delete, clear and rewrite are all skipped and the error is only logged.
             try
             {
                 //删除temp包
-                Directory.Delete(temPath, true);
+                if (Directory.Exists(temPath))
+                    Directory.Delete(temPath, true);
                 //删除本地所有Application缓存
-                if (Directory.Exists("C:\\Users\\Administrator\\AppData\\Local\\Apps\\2.0"))
-                    Directory.Delete("C:\\Users\\Administrator\\AppData\\Local\\Apps\\2.0", true);
+                string appCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
+                if (Directory.Exists(appCache))
+                    Directory.Delete(appCache, true);
 
                 // The clear must come before the write. The writer creates new GUID-named subkeys
                 // on every run, so without the clear each update would add one more copy of the
@@ -76,6 +78,7 @@ namespace AutoUpdate
                 RegistryKey regSub = regCU.OpenSubKey(pptBaseRegPath + "\\dorvilioMagazine", true);
                 if (regSub != null)
                 {
+                    regSub.Close();
                     regCU.DeleteSubKeyTree(pptBaseRegPath + "\\dorvilioMagazine");
                 }
 
@@ -94,6 +97,7 @@ namespace AutoUpdate
                     if (regSub != null)
                     {
                         string[] signNum = regSub.GetSubKeyNames();
+                        regSub.Close();
                         foreach (string j in signNum)
                         {
                             regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
@@ -134,6 +138,7 @@ namespace AutoUpdate
                                     }
                                 }
                             }
+                            regSub.Close();
                         }
                         regCU.Close();
                     }
@@ -168,7 +173,10 @@ namespace AutoUpdate
                 settings.XmlResolver = null;
                 // The root element must be PPTRegInfo. A missing child element leaves its property
                 // null, which throws below and is logged.
-                PPTRegInfo RegInfo = xs.Deserialize(System.Xml.XmlReader.Create(File.OpenRead(fileName), settings)) as PPTRegInfo;
+                PPTRegInfo RegInfo;
+                using (FileStream stream = File.OpenRead(fileName))
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(stream, settings))
+                    RegInfo = xs.Deserialize(reader) as PPTRegInfo;
                 DORVILIOMagazine dorvilioMagazine = RegInfo.dorvilioMagazine;
                 VSTA vsta = RegInfo.vsta;
                 VSTOSecurity vsts = RegInfo.vs;
@@ -176,11 +184,12 @@ namespace AutoUpdate
                 // Each of the three blocks is written on its own. An exception in a later block
                 // leaves the keys from earlier blocks in place.
                 RegistryKey regCU = Registry.CurrentUser;
-                RegistryKey regSub = regCU.OpenSubKey(pptBaseRegPath, true);
+                RegistryKey regSub = regCU.CreateSubKey(pptBaseRegPath);
                 string strsubKey = dorvilioMagazine.Subkey;
-                // CreateSubKey opens the key if it already exists. The reopen by path below gives
-                // a writable handle.
-                regSub.CreateSubKey(strsubKey);
+                // CreateSubKey opens the key if it already exists, and makes each root that Office
+                // has not made yet. The reopen by path below gives a writable handle.
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(pptBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("Description", dorvilioMagazine.Description);
                 regSub.SetValue("FriendlyName", dorvilioMagazine.FriendlyName);
@@ -189,11 +198,12 @@ namespace AutoUpdate
                 regSub.SetValue("Manifest", dorvilioMagazine.Manifest);
                 regSub.Close();
 
-                regSub = regCU.OpenSubKey(vstaBaseRegPath, true);
+                regSub = regCU.CreateSubKey(vstaBaseRegPath);
                 // A new GUID on every run. ClearPPTReg finds this key again only through its
                 // ProductName value.
                 strsubKey = Guid.NewGuid().ToString();
-                regSub.CreateSubKey(strsubKey);
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(vstaBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("ApplicationID", "file:///C:/Program%20Files/dorvilio/ppt/dorvilioMagazine.vsto#dorvilioMagazine.vsto, Version=" + vsta.Version + ", Culture=neutral, PublicKeyToken=" + vsta.Token + ", processorArchitecture=msil/dorvilioMagazine.dll, Version=" + vsta.Version + ", Culture=neutral, PublicKeyToken=" + vsta.Token + ", processorArchitecture=msil, type=win32");
                 // A fixed eight-byte value, stored as REG_BINARY and identical on every run.
@@ -207,10 +217,11 @@ namespace AutoUpdate
                 regSub.SetValue("Url", vsta.Url);
                 regSub.Close();
 
-                regSub = regCU.OpenSubKey(vsiBaseRegPath, true);
+                regSub = regCU.CreateSubKey(vsiBaseRegPath);
                 // Another new GUID. ClearPPTReg finds this entry only through its Url value.
                 strsubKey = Guid.NewGuid().ToString();
-                regSub.CreateSubKey(strsubKey);
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(vsiBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("Url", vsts.Url);
                 // PublicKey and Exponent are inserted without escaping, so they must not contain

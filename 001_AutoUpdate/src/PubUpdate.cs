@@ -33,15 +33,18 @@ namespace AutoUpdate
         /// <param name="temPath">temp Path the value of Registry before</param>
         public static void ReStructPubReg(string temPath)
         {
-            // The steps run in order inside one try. If deleting the temp package throws, the
-            // cache delete, clear and rewrite are all skipped and the error is only logged.
+            // The steps run in order inside one try. A temp package that is already gone is
+            // passed over. If deleting it throws, the cache delete, clear and rewrite are all
+            // skipped and the error is only logged.
             try
             {
                 //删除temp包
-                Directory.Delete(temPath, true);
+                if (Directory.Exists(temPath))
+                    Directory.Delete(temPath, true);
                 //删除本地所有Application缓存
-                if (Directory.Exists("C:\\Users\\Administrator\\AppData\\Local\\Apps\\2.0"))
-                    Directory.Delete("C:\\Users\\Administrator\\AppData\\Local\\Apps\\2.0", true);
+                string appCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
+                if (Directory.Exists(appCache))
+                    Directory.Delete(appCache, true);
 
                 // The clear must come before the write, because the writer adds new GUID-named
                 // subkeys on every run.
@@ -72,6 +75,7 @@ namespace AutoUpdate
             {
                 // DeleteSubKeyTree(string) throws ArgumentException for a missing key, so the open
                 // above checks that it exists first.
+                regSub.Close();
                 regCU.DeleteSubKeyTree(pubBaseRegPath + "\\dorvilioPublisher");
             }
 
@@ -88,6 +92,7 @@ namespace AutoUpdate
                 if (regSub != null)
                 {
                     string[] signNum = regSub.GetSubKeyNames();
+                    regSub.Close();
                     foreach (string j in signNum)
                     {
                         regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
@@ -121,6 +126,7 @@ namespace AutoUpdate
                                 }
                             }
                         }
+                        regSub.Close();
                     }
                 }
             }
@@ -145,6 +151,7 @@ namespace AutoUpdate
                 {
                     // Deleted only after the open above finds the key, because
                     // DeleteSubKeyTree(string) throws on a missing key.
+                    regSub.Close();
                     regCU.DeleteSubKeyTree(pubBaseRegPath + "\\dorvilioPublisher");
                 }
 
@@ -161,6 +168,7 @@ namespace AutoUpdate
                     if (regSub != null)
                     {
                         string[] signNum = regSub.GetSubKeyNames();
+                        regSub.Close();
                         foreach (string j in signNum)
                         {
                             regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
@@ -199,6 +207,7 @@ namespace AutoUpdate
                                     }
                                 }
                             }
+                            regSub.Close();
                         }
                     }
                 }
@@ -234,7 +243,10 @@ namespace AutoUpdate
                 // The root element must be PUBRegInfo with upper-case PUB, unlike the file name. A
                 // missing child element leaves its property null, which throws below and is
                 // logged.
-                AutoUpdate.dorvilioPublisher.PubRegInfo RegInfo = xs.Deserialize(System.Xml.XmlReader.Create(File.OpenRead(fileName), settings)) as AutoUpdate.dorvilioPublisher.PubRegInfo;
+                AutoUpdate.dorvilioPublisher.PubRegInfo RegInfo;
+                using (FileStream stream = File.OpenRead(fileName))
+                using (System.Xml.XmlReader reader = System.Xml.XmlReader.Create(stream, settings))
+                    RegInfo = xs.Deserialize(reader) as AutoUpdate.dorvilioPublisher.PubRegInfo;
                 AutoUpdate.dorvilioPublisher.DORVILIOPublisher dorvilioPublisher = RegInfo.dorvilioPublisher;
                 AutoUpdate.dorvilioPublisher.VSTA vsta = RegInfo.vsta;
                 AutoUpdate.dorvilioPublisher.VSTOSecurity vsts = RegInfo.vs;
@@ -243,11 +255,12 @@ namespace AutoUpdate
                 // Each block is written on its own. An exception in a later block leaves the keys
                 // from earlier blocks in place.
                 RegistryKey regCU = Registry.CurrentUser;
-                RegistryKey regSub = regCU.OpenSubKey(pubBaseRegPath, true);
+                RegistryKey regSub = regCU.CreateSubKey(pubBaseRegPath);
                 string strsubKey = dorvilioPublisher.Subkey;
-                // CreateSubKey opens the key if it already exists. The reopen below gives a
-                // writable handle.
-                regSub.CreateSubKey(strsubKey);
+                // CreateSubKey opens the key if it already exists, and makes each root that Office
+                // has not made yet. The reopen below gives a writable handle.
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(pubBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("Description", dorvilioPublisher.Description);
                 regSub.SetValue("FriendlyName", dorvilioPublisher.FriendlyName);
@@ -256,11 +269,12 @@ namespace AutoUpdate
                 regSub.SetValue("Manifest", dorvilioPublisher.Manifest);
                 regSub.Close();
 
-                regSub = regCU.OpenSubKey(vstaBaseRegPath, true);
+                regSub = regCU.CreateSubKey(vstaBaseRegPath);
                 // A new GUID on every run. ClearPubReg finds this key again only through its
                 // ProductName value.
                 strsubKey = Guid.NewGuid().ToString();
-                regSub.CreateSubKey(strsubKey);
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(vstaBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("ApplicationID", "file:///C:/Program%20Files/dorvilio/Publisher/dorvilioPublisher.vsto#dorvilioPublisher.vsto, Version=" + vsta.Version + ", Culture=neutral, PublicKeyToken=" + vsta.Token + ", processorArchitecture=msil/dorvilioPublisher.dll, Version=" + vsta.Version + ", Culture=neutral, PublicKeyToken=" + vsta.Token + ", processorArchitecture=msil, type=win32");
                 // A fixed eight-byte value, stored as REG_BINARY and identical on every run.
@@ -274,10 +288,11 @@ namespace AutoUpdate
                 regSub.SetValue("Url", vsta.Url);
                 regSub.Close();
 
-                regSub = regCU.OpenSubKey(vsiBaseRegPath, true);
+                regSub = regCU.CreateSubKey(vsiBaseRegPath);
                 // Another new GUID. ClearPubReg finds this entry only through its Url value.
                 strsubKey = Guid.NewGuid().ToString();
-                regSub.CreateSubKey(strsubKey);
+                regSub.CreateSubKey(strsubKey).Close();
+                regSub.Close();
                 regSub = regCU.OpenSubKey(vsiBaseRegPath + "\\" + strsubKey, true);
                 regSub.SetValue("Url", vsts.Url);
                 // The values are inserted without escaping, so they must not contain XML markup.

@@ -69,11 +69,15 @@ namespace XBook.Tests
         public void ReStructRebuildsTheRegistrationOnceAndDeletesThePackage(bool ppt)
         {
             WriteRegInfo(ppt);
+            string appCache = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Apps", "2.0");
             for (int run = 0; run < 2; run++)
             {
+                // The current user's application cache is cleared on every run.
+                Directory.CreateDirectory(Path.Combine(appCache, "x"));
                 string temp = NewPackage();
                 if (ppt) ReStructPPT.ReStructPPTReg(temp); else ReStructPub.ReStructPubReg(temp);
                 Assert.False(Directory.Exists(temp));
+                Assert.False(Directory.Exists(appCache));
             }
             string addin = ppt ? @"SOFTWARE\Microsoft\Office\PowerPoint\Addins\dorvilioMagazine" : @"SOFTWARE\Microsoft\Office\Publisher\Addins\dorvilioPublisher";
             using (var key = Registry.CurrentUser.OpenSubKey(addin))
