@@ -232,7 +232,19 @@ public class HttpFile : IDisposable
             RequestState rs = (RequestState)asyncResult.AsyncState;
             Stream responseStream = rs.ResponseStream;
 
-            int read = responseStream.EndRead(asyncResult); //当前返回数据的长度
+            int read;
+            try
+            {
+                read = responseStream.EndRead(asyncResult); //当前返回数据的长度
+            }
+            catch (Exception ex)
+            {
+                // A dropped connection ends the page like a failed response, with its message.
+                rs.RequestData.AppendLine("\r\n" + ex.Message);
+                OnDataArrival(new DataArrivalEventArgs(rs.RequestData.ToString(), true, this.ID, 100, rs.RequestData.ToString()));
+                allDone.Set();
+                return;
+            }
             if (read > 0)
             {
                 BytesDownload += read;
@@ -377,6 +389,8 @@ public class HttpFile : IDisposable
             }
 
             IsWorking = true;
+            // Each run finishes anew, so CancelDownload waits for this one.
+            allDone.Reset();
 
             StartTime = DateTime.Now;
             if (!Directory.Exists(_taskinfo.FilePath))
@@ -394,7 +408,7 @@ public class HttpFile : IDisposable
                 if (uploadFile.Length > 0)
                 {
                     BytesDownload = uploadFile.Length;
-                    Request.AddRange((int)uploadFile.Length);
+                    Request.AddRange(uploadFile.Length);
                 }
                 rs.FileSaveStream = uploadFile;
             }
@@ -468,6 +482,14 @@ public class HttpFile : IDisposable
                 OnDownloadProgressChanged(new DownloadProgressChangedEventArgs(this.ID, false, false, true, BytesTotal, BytesDownload, StartTime, rs.Info));
                 allDone.Set();
                 return;
+            }
+            // A server that ignores the Range header sends the whole file, which then replaces the
+            // partial one.
+            if (BytesDownload > 0 && Response.StatusCode != HttpStatusCode.PartialContent)
+            {
+                rs.FileSaveStream.Close();
+                rs.FileSaveStream = new FileStream(_taskinfo.FullName + ".partial", FileMode.Create);
+                BytesDownload = 0;
             }
             // The reply covers only the missing part, so the total adds what is already on disk:
             // 4000 bytes kept plus 6000 sent gives 10000.
@@ -618,9 +640,9 @@ public class HttpFile : IDisposable
         /// </summary>
         public void CancelDownload()
         {
-            // allDone is set by every finishing path and never reset. So the partial file is
-            // deleted only after the streams are closed, and after an earlier finish the wait
-            // returns at once.
+            // allDone is reset when a download starts and set by every finishing path. So the
+            // partial file is deleted only after the streams are closed, and when no download is
+            // running the wait returns at once.
             System.Threading.Thread th_wait = new System.Threading.Thread(() =>
             {
                 allDone.WaitOne();

@@ -100,7 +100,7 @@ namespace UpdateServer
             };
         }
 
-        /// <summary>Stores the multipart upfile under avatars/: code 5000 with the avatar as JSON object text, else 2000.</summary>
+        /// <summary>Stores the multipart upfile under avatars/: code 5000 with the avatar's URL, else 2000.</summary>
         static Dictionary<string, string> Upload(string data, HttpListenerRequest request)
         {
             var form = (Multipart)MimeEntity.Load(ContentType.Parse(request.ContentType), request.InputStream);
@@ -114,7 +114,7 @@ namespace UpdateServer
             using (var file = File.Create(Path.Combine(data, "avatars", name)))
                 upfile.Content.DecodeTo(file);
             string url = "http://" + request.Headers["Host"] + "/avatars/" + name;
-            return new Dictionary<string, string> { { "code", "5000" }, { "avatar", new JavaScriptSerializer().Serialize(new Dictionary<string, string> { { "url", url } }) } };
+            return new Dictionary<string, string> { { "code", "5000" }, { "avatar", url } };
         }
 
         static void SendFile(string file, HttpListenerRequest request, HttpListenerResponse response)

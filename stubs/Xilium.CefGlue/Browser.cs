@@ -1,7 +1,7 @@
 // Stand-in for Xilium.CefGlue (the Chromium Embedded Framework wrapper), written for XBook:
 // browsers without a renderer or a native window. A load asks the registered scheme handler
-// factory for the page, reports title and address, and creates a fresh V8 context on the renderer
-// thread; nothing is laid out or drawn.
+// factory (or the web, for an http page) for the page, reports title and address, and creates a
+// fresh V8 context on the renderer thread; nothing is laid out or drawn.
 using System;
 using System.IO;
 using System.Text.RegularExpressions;

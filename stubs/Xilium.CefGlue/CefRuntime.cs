@@ -97,15 +97,17 @@ namespace Xilium.CefGlue
         }
 
         /// <summary>
-        /// Reads the url through its scheme's handler factory. Returns the body as text, or null
-        /// when no factory serves the scheme.
+        /// Reads the url through its scheme's handler factory, or an http page from the web as
+        /// Chromium does (here through the proxy setting). Returns the body as text, or null when
+        /// nothing serves it.
         /// </summary>
         internal static string Fetch(CefBrowser browser, string url, out int status)
         {
             status = 0;
             CefSchemeHandlerFactory factory;
             int colon = url.IndexOf(':');
-            if (colon < 0 || !factories.TryGetValue(url.Substring(0, colon), out factory)) return null;
+            if (colon < 0 || !factories.TryGetValue(url.Substring(0, colon), out factory))
+                return url.StartsWith("http:") ? FetchWeb(url, out status) : null;
             var request = new CefRequest { Url = url };
             var handler = factory.Create(browser, browser.GetMainFrame(), url.Substring(0, colon), request);
             var callback = new CefCallback();
@@ -121,6 +123,25 @@ namespace Xilium.CefGlue
             while (handler.ReadResponse(body, 65536, out read, callback) && read > 0) { }
             status = response.Status;
             return Encoding.UTF8.GetString(body.ToArray());
+        }
+
+        static string FetchWeb(string url, out int status)
+        {
+            try
+            {
+                using (var client = new System.Net.WebClient { Encoding = Encoding.UTF8 })
+                {
+                    string body = client.DownloadString(url);
+                    status = 200;
+                    return body;
+                }
+            }
+            catch (System.Net.WebException e)
+            {
+                var response = e.Response as System.Net.HttpWebResponse;
+                status = response == null ? 0 : (int)response.StatusCode;
+                return null;
+            }
         }
 
         static void ReadPageLines()

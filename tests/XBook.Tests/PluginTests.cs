@@ -34,6 +34,10 @@ namespace XBook.Tests
             string output = Prompt("Storage", "executeSql", "s1", "[\"select title from book where id <= 2 order by id\",[],\"q1\"]", "completeQuery('q1'");
             Assert.Contains("eval: window.cordova.require('cordova/plugin/android/storage').completeQuery('q1',[{\"title\":\"first\"},{\"title\":\"second\"}]);", output);
 
+            // INTEGER and REAL columns come back as long and double.
+            output = Prompt("Storage", "executeSql", "s3", "[\"select id, title, id * 1.5 as r from book where id = 1\",[],\"q3\"]", "completeQuery('q3'");
+            Assert.Contains("completeQuery('q3',[{\"id\":1,\"title\":\"first\",\"r\":1.5}]);", output);
+
             output = Prompt("Storage", "executeSqlExt", "w1", "[\"select id, title from book where id <= 2 order by id\",[],\"w1\"]", "completeQuery('w1'");
             Assert.Contains("eval: window.websql.completeQuery('w1',[{\"id\":1,\"title\":\"first\"},{\"id\":2,\"title\":\"second\"}]);", output);
 
@@ -48,6 +52,7 @@ namespace XBook.Tests
             string opened = CefRuntime.Page("external.CordovaExec [\"c1\",\"Storage\",\"openDatabase\"," + Quote("[\"cordovadb\",\"1.0\",\"cordovadb\",1000]") + "]");
             string handle = opened.Substring("return: ".Length);
             Assert.Matches("^\\d+$", handle);
+            Assert.Equal(opened, CefRuntime.Page("external.CordovaExec [\"c3\",\"Storage\",\"openDatabase\"," + Quote("[\"cordovadb\",\"1.0\",\"cordovadb\",1000]") + "]"));
             string output = Call("external.CordovaExec [\"c2\",\"Storage\",\"executeSql\"," + Quote("[" + handle + ",\"select name from t\",[],\"e1\"]") + "]", "callbackSuccess('c2'");
             Assert.Contains("eval: window.cordova.callbackSuccess('c2',{status:1,keepCallback:false,message:{\"id\":\"e1\",\"data\":[{\"name\":\"a\"}]}});", output);
         }
@@ -85,6 +90,9 @@ namespace XBook.Tests
             // The reader's own page asks to close it.
             Prompt("ReadPlugin", "closeAction", "r2", "[\"r1\"]", "");
             WaitUntil(() => xbook.OnUI(() => Application.OpenForms["r1"] == null ? "closed" : null));
+
+            // A book without its database is not opened.
+            Assert.Contains("eval: window.cordova.callbackError('r3',{status:9,keepCallback:false,message:'数据库不存在'});", Prompt("ReadPlugin", "loadAction", "r3", "[\"r9\"]", "('r3'"));
         }
 
         [Fact]
@@ -117,6 +125,8 @@ namespace XBook.Tests
             string output = Prompt("ReadAssetsFile", "readAssetsFileAction", "f1", "[\"/android_asset/book/s1/p.svg\"]", "('f1'");
             Assert.Contains("eval: window.cordova.callbackSuccess('f1',{status:1,keepCallback:false,message:'<svg id=\\'p\\'>\\r\\n</svg>'});", output);
             Assert.Contains("callbackError('f2',{status:9", Prompt("ReadAssetsFile", "readAssetsFileAction", "f2", "[\"/../p.svg\"]", "('f2'"));
+            File.WriteAllText(Path.Combine(FileSystem.BooksPath, "s1", "p.txt"), "no svg");
+            Assert.Contains("callbackSuccess('f3',{status:1,keepCallback:false,message:'no svg'});", Prompt("ReadAssetsFile", "readAssetsFileAction", "f3", "[\"/books/s1/p.txt\"]", "('f3'"));
         }
 
         [Fact]
@@ -124,6 +134,7 @@ namespace XBook.Tests
         {
             Assert.Contains("callbackSuccess('g1',{status:1,keepCallback:false,message:'内容5'});", Prompt("XxtebookInit", "getChapter", "g1", "[5]", "('g1'"));
             Assert.Contains("callbackError('g2',{status:9", Prompt("XxtebookInit", "getChapter", "g2", "[\"5\"]", "('g2'"));
+            Assert.Contains("callbackSuccess('g3',{status:1,keepCallback:false,message:'内容5'});", Prompt("XxtebookInit", "getChapter", "g3", "[5.5]", "('g3'"));
         }
 
         [Fact]

@@ -3,6 +3,8 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
+using System.Linq;
+using System.Net;
 using System.Threading;
 using XBook.Browser;
 using XBook.Lib;
@@ -91,21 +93,45 @@ namespace XBook.Tests
             Assert.Equal(2, db.Query("select * from audio").Rows.Count);
             Assert.Equal(1, db.Query("select * from book where id=3").Rows.Count);
             Assert.Equal(new[] { "2", "2", "2.0" }, new[] { Setting("bookVersion"), Setting("audioVersion"), Setting("version") });
+
+            // A book update whose script fails is rolled back, reported failed and fetched again next time.
+            ZipText(Data("databases/3.zip"), "db.sql", "insert into `app` values (3,'c','0','z')$$insert into nosuchtable values (1)");
+            Assert.Contains("{\"book\":{\"success\":\"0\"", Prompt("XxtebookInit", "startup", "st2", "[]", "('st2'"));
+            Assert.Equal("2", Setting("bookVersion"));
+            Assert.Equal(2, db.Query("select * from app").Rows.Count);
+            File.Delete(Data("databases/3.zip"));
+
+            // With no app version row the app update is passed over, and the answer still comes.
+            db.Execute("delete from setting where name='version'");
+            Assert.Contains("callbackSuccess('st3'", Prompt("XxtebookInit", "startup", "st3", "[]", "('st3'"));
+            db.Execute("insert into setting values ('version','2.0')");
         }
 
         [Fact]
-        public void UploadSendsTheAvatarResizedAndReportsTheServersError()
+        public void UploadSendsTheAvatarResizedAndReportsAFailedUpload()
         {
             using (var image = new Bitmap(400, 300)) image.Save(Path.Combine(xbook.WorkDir, "avatar.png"), ImageFormat.Png);
             string output = Prompt("UploadImage", "uploadAction", "up1", "[\"file:///avatar.png\",\"esb\",\"u7\",\"uuid\"]", "('up1'");
-            Assert.Contains("eval: window.cordova.callbackSuccess('up1',{status:1,keepCallback:false,message:{\"url\":\"http://api.example/avatars/u7.jpg\"}});", output);
+            Assert.Contains("eval: window.cordova.callbackSuccess('up1',{status:1,keepCallback:false,message:'http://api.example/avatars/u7.jpg'});", output);
             using (var stored = Image.FromFile(Data("avatars/u7.jpg")))
                 Assert.Equal(new Size(190, 190), stored.Size);
 
-            // No image to send: the server answers code 2000 with its error.
-            File.Delete(Path.Combine(FileSystem.WWWPath, "brain.jpg"));
+            // An image that cannot be read is not uploaded, and the earlier resized one is not sent in its place.
             output = Prompt("UploadImage", "uploadAction", "up2", "[\"file:///missing.png\",\"esb\",\"u8\",\"uuid\"]", "('up2'");
-            Assert.Contains("eval: window.cordova.callbackError('up2',{status:9,keepCallback:false,message:'没有上传的图片'});", output);
+            Assert.Contains("eval: window.cordova.callbackError('up2',{status:9,keepCallback:false,message:'上传图片失败'});", output);
+            Assert.False(File.Exists(Data("avatars/u8.jpg")));
+
+            // The server cannot be reached: the page still gets its answer.
+            var proxy = WebRequest.DefaultWebProxy;
+            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
+            try
+            {
+                Assert.Contains("eval: window.cordova.callbackError('up3',{status:9,keepCallback:false,message:'上传图片失败'});", Prompt("UploadImage", "uploadAction", "up3", "[\"file:///avatar.png\",\"esb\",\"u9\",\"uuid\"]", "('up3'"));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+            }
         }
 
         [Fact]
@@ -133,6 +159,34 @@ namespace XBook.Tests
             string resumed = Path.Combine(FileSystem.BooksPath, "d2.ebook");
             WaitUntil(() => File.Exists(resumed) ? "done" : null);
             Assert.Equal(large, File.ReadAllBytes(resumed));
+
+            // A server that ignores the Range header sends the whole file, which replaces the partial one.
+            byte[] whole = RandomFile(Data("books/d3.ebook"), 5000);
+            File.WriteAllBytes(Path.Combine(FileSystem.BooksPath, "d3.ebook.partial"), new byte[1000]);
+            var proxy = WebRequest.DefaultWebProxy;
+            var noRanges = new HttpListener();
+            noRanges.Prefixes.Add("http://*:" + FreePort() + "/");
+            noRanges.Start();
+            noRanges.BeginGetContext(ar =>
+            {
+                var response = noRanges.EndGetContext(ar).Response;
+                response.ContentLength64 = whole.Length;
+                response.OutputStream.Write(whole, 0, whole.Length);
+                response.Close();
+            }, null);
+            WebRequest.DefaultWebProxy = new WebProxy(noRanges.Prefixes.First().Replace("*", "127.0.0.1"));
+            try
+            {
+                Prompt("DownloadPlugin", "download", "dl5", DownloadArgs("d3"), "('dl5'");
+                string replaced = Path.Combine(FileSystem.BooksPath, "d3.ebook");
+                WaitUntil(() => File.Exists(replaced) ? "done" : null);
+                Assert.Equal(whole, File.ReadAllBytes(replaced));
+            }
+            finally
+            {
+                WebRequest.DefaultWebProxy = proxy;
+                noRanges.Stop();
+            }
         }
 
         [Fact]

@@ -61,10 +61,7 @@ namespace XBook.Tests
             Environment.CurrentDirectory = WorkDir;
 
             // The update and avatar servers' stand-in, reached through the proxy setting.
-            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
-            free.Start();
-            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
-            free.Stop();
+            int port = FreePort();
             foreach (var folder in new[] { "settings", "databases", "audios", "books" })
                 Directory.CreateDirectory(Path.Combine(ServerData, folder));
             server = UpdateServer.Server.Start(ServerData, port);
@@ -86,6 +83,16 @@ namespace XBook.Tests
             ui.Start();
             Main = WaitUntil(() => Application.OpenForms.OfType<MainForm>().FirstOrDefault(f => f.Visible));
             StartOutput = WaitFor(0, "DORVILIO_openFromExternal");
+        }
+
+        /// <summary>A loopback port that nothing listens on.</summary>
+        public static int FreePort()
+        {
+            var free = new System.Net.Sockets.TcpListener(System.Net.IPAddress.Loopback, 0);
+            free.Start();
+            int port = ((System.Net.IPEndPoint)free.LocalEndpoint).Port;
+            free.Stop();
+            return port;
         }
 
         /// <summary>xxtebook.db with the tables and columns the SQL in the code names.</summary>

@@ -49,6 +49,16 @@ namespace XBook.Tests
         }
 
         [Fact]
+        public void ARemotePageReachedByALinkGetsNoNativePlugins()
+        {
+            File.WriteAllText(Path.Combine(xbook.ServerData, "remote.html"), "<title>Remote</title>");
+            XBookFixture.Call("click http://updates.example/remote.html", "load: http://updates.example/remote.html 200");
+            Assert.Equal("return: exception", XBookFixture.OpenAppDatabase());
+            Assert.Equal("return: exception", CefRuntime.Page("external.CordovaExec [\"c1\",\"XxtebookInit\",\"getChapter\",\"[6]\"]"));
+            XBookFixture.Call("click dorvilio://www/index.html", "load: dorvilio://www/index.html 200");
+        }
+
+        [Fact]
         public void EpubLinkClickReachesDownloadManager()
         {
             const string url = "http://updates.example/books/clicked.epub";

@@ -110,11 +110,23 @@ namespace XBook.Lib
 			{
 				MemoryStream ms = new MemoryStream(data);
 				BinaryFormatter formatter = new BinaryFormatter();
+				// The bytes come from any process: a message naming a type is refused before an object
+				// of it is made, so only what the format holds without one (a string, an array of
+				// primitives or strings) is read.
+				formatter.Binder = new NoTypes();
 				return formatter.Deserialize(ms);
 			}
 			catch
 			{
 				return null;
+			}
+		}
+
+		private sealed class NoTypes : System.Runtime.Serialization.SerializationBinder
+		{
+			public override Type BindToType(string assemblyName, string typeName)
+			{
+				throw new System.Runtime.Serialization.SerializationException("refused type " + typeName);
 			}
 		}
 	}

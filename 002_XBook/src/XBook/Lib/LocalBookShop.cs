@@ -134,10 +134,11 @@ namespace XBook.Lib
 				}
 
 			}
-            if (!appVersion.StartsWith(fileName))
+            if (appVersion != null && !appVersion.StartsWith(fileName))
             {
                 var app_sqlContent = File.ReadAllText(FileSystem.Combine(fileDir, fileName), Encoding.UTF8);
-                excuteSql(app_sqlContent, false, false);
+                if (excuteSql(app_sqlContent, false, false) < 0)
+                    return;
                 connection.Execute(string.Format("update Setting set value = '{0}' where name = 'version'", fileName.Replace("'", "''")));
             }
         }
@@ -158,6 +159,7 @@ namespace XBook.Lib
             
             //请求接口
             string returnData = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            response.Close();
 			if (string.IsNullOrEmpty(returnData)){
                 return;
             }
@@ -180,6 +182,7 @@ namespace XBook.Lib
             }
             //请求接口
             string returnData = new StreamReader(response.GetResponseStream()).ReadToEnd();
+            response.Close();
 			Log.log(returnData);
 			if (string.IsNullOrEmpty(returnData))
 			{
@@ -212,7 +215,11 @@ namespace XBook.Lib
                 }
             }
             catch
-            {}
+            {
+                // No partial or earlier archive is left for the caller to extract.
+                stream.Close();
+                FileSystem.DeleteFile(filename);
+            }
         }
 
 		public static string cachePath()
@@ -269,6 +276,11 @@ namespace XBook.Lib
 
             var app_sqlContent = File.ReadAllText(FileSystem.Combine(cachePath, "db.sql"), Encoding.UTF8);
             var insertNum = excuteSql(app_sqlContent, false, true).ToString();
+            if (insertNum == "-1")
+            {
+                _resutData.audio.success = "0";
+                return;
+            }
             _resutData.audio.success = "1";
             _resutData.audio.sqlNum = insertNum;
 	        
@@ -321,6 +333,11 @@ namespace XBook.Lib
 
 			var app_sqlContent = File.ReadAllText(FileSystem.Combine(cachePath, "db.sql"), Encoding.UTF8);
 			var insertNum = excuteSql(app_sqlContent, true, false).ToString();
+			if (insertNum == "-1")
+			{
+				_resutData.book.success = "0";
+				return "-1";
+			}
 			_resutData.book.success = "1";
 			_resutData.book.sqlNum = insertNum;
 
@@ -399,7 +416,8 @@ namespace XBook.Lib
             }
             catch
             {
-                return 0;
+                // A failed statement rolls the whole script back; the caller keeps the old version.
+                return -1;
             }
         }
 

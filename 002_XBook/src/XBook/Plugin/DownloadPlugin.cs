@@ -86,7 +86,8 @@ namespace XBook.Plugin
 
         public static void setPause()
         {
-            foreach (var task in TaskList)
+            // A copy: a finishing download's callback removes its task from the list on another thread.
+            foreach (var task in TaskList.ToList())
             {
                 if (!task.IsComplete)
                 {

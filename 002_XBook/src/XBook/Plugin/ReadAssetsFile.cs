@@ -15,7 +15,8 @@ namespace XBook.Plugin
 
         public static void ClearMemory()
         {
-            EmptyWorkingSet(System.Diagnostics.Process.GetCurrentProcess().Handle);
+            using (var process = System.Diagnostics.Process.GetCurrentProcess())
+                EmptyWorkingSet(process.Handle);
         }
 
         private static bool IsUnderBase(string basePath, string path)
@@ -64,12 +65,13 @@ namespace XBook.Plugin
                         msg = "args checked";
                         string text = File.ReadAllText(filepath, Encoding.UTF8);
                         int idx = text.IndexOf("<svg");
-                        text = text.Substring(idx);
+                        // A file with no svg tag is answered whole.
+                        if (idx >= 0) text = text.Substring(idx);
                         info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", new object[]
                         {
                             info.CallbackID,
                             Result.OK,
-                            text.Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\r\\n")
+                            text.Replace("\\", "\\\\").Replace("'", "\\'").Replace("\r", "").Replace("\n", "\\r\\n")
                         }), string.Empty, 0, out val, out ex);
                         text = null;//释放内存
                         info.Context.Exit();

@@ -15,7 +15,8 @@ namespace XBook.Plugin
 
         public static void ClearMemory()
         {
-            EmptyWorkingSet(System.Diagnostics.Process.GetCurrentProcess().Handle);
+            using (var process = System.Diagnostics.Process.GetCurrentProcess())
+                EmptyWorkingSet(process.Handle);
         }
 
         [Async(true)]
@@ -72,6 +73,19 @@ namespace XBook.Plugin
                     else
                     {
                         msg = "数据库不存在";
+                    }
+
+                    // A book whose database is missing or unreadable is not opened.
+                    if (msg != "args ok")
+                    {
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", new object[]
+                        {
+                            info.CallbackID,
+                            Result.NOT_FOUND_ERR,
+                            msg
+                        }), string.Empty, 0, out val, out ex);
+                        info.Context.Exit();
+                        return;
                     }
 
                     // 开始打开书本，需要记录书本的操作数据库

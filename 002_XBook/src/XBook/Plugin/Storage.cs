@@ -71,28 +71,36 @@ namespace XBook.Plugin
         public DataTable Query(string query, params object[] args)
         {
             DataTable dataTable = new DataTable();
-            SQLiteCommand sqliteCommand = this._conn.CreateCommand();
-            sqliteCommand.CommandText = query;
-            sqliteCommand.Connection = this._conn;
-            SQLiteDataAdapter sqliteDataAdapter = new SQLiteDataAdapter(sqliteCommand);
-            sqliteDataAdapter.Fill(dataTable);
+            using (SQLiteCommand sqliteCommand = this._conn.CreateCommand())
+            {
+                sqliteCommand.CommandText = query;
+                sqliteCommand.Connection = this._conn;
+                foreach (object arg in args)
+                    sqliteCommand.Parameters.Add(new SQLiteParameter { Value = arg });
+                using (SQLiteDataAdapter sqliteDataAdapter = new SQLiteDataAdapter(sqliteCommand))
+                    sqliteDataAdapter.Fill(dataTable);
+            }
             return dataTable;
         }
 
         public void Execute(string sql)
         {
-            SQLiteCommand command = new SQLiteCommand(sql, this._conn);
-            command.Connection = this._conn;
-            command.ExecuteNonQuery();
+            using (SQLiteCommand command = new SQLiteCommand(sql, this._conn))
+            {
+                command.Connection = this._conn;
+                command.ExecuteNonQuery();
+            }
         }
 
         public T Scalar<T>(string query)
         {
-            SQLiteCommand sqliteCommand = this._conn.CreateCommand();
-            sqliteCommand.CommandText = query;
-            sqliteCommand.Connection = this._conn;
-            sqliteCommand.CommandType = CommandType.Text;
-            return (T)((object)sqliteCommand.ExecuteScalar());
+            using (SQLiteCommand sqliteCommand = this._conn.CreateCommand())
+            {
+                sqliteCommand.CommandText = query;
+                sqliteCommand.Connection = this._conn;
+                sqliteCommand.CommandType = CommandType.Text;
+                return (T)((object)sqliteCommand.ExecuteScalar());
+            }
         }
     }
 
@@ -123,6 +131,7 @@ namespace XBook.Plugin
                 {
                     IxvarioSqlConnection connection = Connections[bookid];
                     Connections.Remove(bookid);
+                    Databases.Remove(bookid);
                     connection.conn.Close();
                     connection.conn.Dispose();
                 }
@@ -162,6 +171,14 @@ namespace XBook.Plugin
             return null;
         }
 
+
+        /// <summary>The values the page gives for the query's placeholders.</summary>
+        private static object[] QueryArgs(JsonData values)
+        {
+            if (values == null || !values.IsArray) return new object[0];
+            return ((System.Collections.IList)values).Cast<JsonData>().Select(v => v == null ? null
+                : v.IsString ? (string)v : v.IsDouble ? (double)v : v.IsBoolean ? (bool)v : (object)(long)v).ToArray();
+        }
 
         [Async(false)]
         public CefV8Value openDatabase(PluginTaskInfo info)
@@ -253,7 +270,7 @@ namespace XBook.Plugin
                         }
                         else if (data[0].IsDouble || data[0].IsInt || data[0].IsLong)
                         {
-                            dbptr = new IntPtr((long)data[0]);
+                            dbptr = new IntPtr(data[0].IsDouble ? (long)(double)data[0] : (long)data[0]);
                             dbname = Databases.FirstOrDefault(d => d.Value == dbptr).Key;
                         }
                     }
@@ -287,7 +304,7 @@ namespace XBook.Plugin
                             _jsonwriter.WritePropertyName("data");
                         }
                         _jsonwriter.WriteArrayStart();
-                        DataTable dt = db.Query(query);
+                        DataTable dt = db.Query(query, QueryArgs(data[2]));
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int i = 0; i < dt.Rows.Count; i++)
@@ -296,7 +313,7 @@ namespace XBook.Plugin
                                 for (int j = 0; j < dt.Columns.Count; j++)
                                 {
                                     object val1 = dt.Rows[i][j];
-                                    if (val1 == null)
+                                    if (val1 == null || val1 is DBNull)
                                     {
                                         _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
                                         continue;
@@ -314,6 +331,16 @@ namespace XBook.Plugin
                                     if (val1 is float)
                                     {
                                         _jsonwriter.Write((double)((float)val1), dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is long)
+                                    {
+                                        _jsonwriter.Write((long)val1, dt.Columns[j].ColumnName);
+                                        continue;
+                                    }
+                                    if (val1 is double)
+                                    {
+                                        _jsonwriter.Write((double)val1, dt.Columns[j].ColumnName);
                                         continue;
                                     }
                                 }
@@ -361,6 +388,8 @@ namespace XBook.Plugin
                             execid
                         }), string.Empty, 0, out val, out ex);
                     }
+                    info.Context.Exit();
+                    return;
                 }
             }
             catch (Exception ex2)
@@ -426,7 +455,7 @@ namespace XBook.Plugin
                             _jsonwriter.WritePropertyName("data");
                         }
                         _jsonwriter.WriteArrayStart();
-                        DataTable dt = db.Query(query);
+                        DataTable dt = db.Query(query, QueryArgs(data[2]));
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int i = 0; i < dt.Rows.Count; i++)
@@ -435,7 +464,7 @@ namespace XBook.Plugin
                                 for (int j = 0; j < dt.Columns.Count; j++)
                                 {
                                     object val1 = dt.Rows[i][j];
-                                    if (val1 == null)
+                                    if (val1 == null || val1 is DBNull)
                                     {
                                         _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
                                         continue;

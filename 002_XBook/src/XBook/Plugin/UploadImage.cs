@@ -75,7 +75,7 @@ namespace XBook.Plugin
                         if (code.Trim() == "5000")
                         {
                             string html2 = json["avatar"].ToString();
-                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, html2), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, PluginBase.JSString(html2, "'")), "", 0, out outvalue, out outexception);
                         }else if (code.Trim() == "2000")
                         {
                             message = json["error"].ToString();
@@ -91,10 +91,13 @@ namespace XBook.Plugin
                     {
 
                         info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                        info.Context.Exit();
                     }
                 }
-                catch (Exception ex2)
+                catch (Exception)
                 {
+                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                    info.Context.Exit();
                 }
                
             }
@@ -104,24 +107,27 @@ namespace XBook.Plugin
         {
             try
             {
-                System.Drawing.Image originalImg = System.Drawing.Image.FromFile(path);
-                
-                System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(width, height);
-                System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap);
+                using (System.Drawing.Image originalImg = System.Drawing.Image.FromFile(path))
+                using (System.Drawing.Bitmap bitmap = new System.Drawing.Bitmap(width, height))
+                using (System.Drawing.Graphics g = System.Drawing.Graphics.FromImage(bitmap))
+                {
+                    g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
+                    g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
+                    g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
+                    g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
+                    g.DrawImage(originalImg, 0, 0, width, height);
 
-                g.InterpolationMode = System.Drawing.Drawing2D.InterpolationMode.HighQualityBicubic;
-                g.SmoothingMode = System.Drawing.Drawing2D.SmoothingMode.HighQuality;
-                g.PixelOffsetMode = System.Drawing.Drawing2D.PixelOffsetMode.HighQuality;
-                g.CompositingQuality = System.Drawing.Drawing2D.CompositingQuality.HighQuality;
-                g.DrawImage(originalImg, 0, 0, width, height);
-
-                System.Drawing.Imaging.ImageCodecInfo[] imageEncoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
-                System.Drawing.Imaging.EncoderParameters encooderParameters = new System.Drawing.Imaging.EncoderParameters(1);
-                encooderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)100);
-                bitmap.Save(savedPath, imageEncoders[1], encooderParameters);
+                    System.Drawing.Imaging.ImageCodecInfo[] imageEncoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
+                    System.Drawing.Imaging.EncoderParameters encooderParameters = new System.Drawing.Imaging.EncoderParameters(1);
+                    encooderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)100);
+                    bitmap.Save(savedPath, imageEncoders[1], encooderParameters);
+                }
             }
-            catch (Exception ex)
+            catch (Exception)
             {
+                // An image that cannot be read fails the upload; no brain.jpg of an earlier one is sent.
+                FileSystem.DeleteFile(savedPath);
+                throw;
             }
         }
 

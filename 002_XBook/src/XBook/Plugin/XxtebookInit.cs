@@ -80,7 +80,7 @@ namespace XBook.Plugin
                     if (args[0].IsDouble || args[0].IsInt || args[0].IsLong)
                     {
                         // convert actual float, int, or long as _id 
-                        id = (long)args[0];
+                        id = args[0].IsDouble ? (long)(double)args[0] : (long)args[0];
                     }
 
                 }
@@ -91,6 +91,7 @@ namespace XBook.Plugin
                 {
                     message = "args checked";
                     info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, "内容" + id), "", 0, out outvalue, out outexception);
+                    info.Context.Exit();
                     return;
                 }
 

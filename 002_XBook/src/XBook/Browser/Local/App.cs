@@ -22,7 +22,6 @@ namespace XBook.Browser.Local
         protected override void OnBeforeCommandLineProcessing(string processType, CefCommandLine commandLine)
         {
             commandLine.AppendSwitch("no-proxy-server");
-            commandLine.AppendSwitch("disable-web-security");
         }
 
 

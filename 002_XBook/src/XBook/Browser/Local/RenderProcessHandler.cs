@@ -175,6 +175,7 @@ namespace XBook.Browser.Local
                                     catch (Exception err)
                                     {
                                         Log.log(string.Format("*-*Execute Action Error:{0}:{1},{2}\r\nerror:{3}\r\n\r\n", service, action, callbackId, err.Message), "_plugin.txt");
+                                        exception = err.Message;
                                     }
                                 }
                             }
@@ -192,6 +193,7 @@ namespace XBook.Browser.Local
                 catch (Exception x)
                 {
                     Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, callbackId, x.Message, x.StackTrace), "_plugin.txt");
+                    exception = x.Message;
                 }
                 
                 return true;
@@ -234,6 +236,9 @@ namespace XBook.Browser.Local
 
         protected override void OnContextCreated(CefBrowser browser, CefFrame frame, CefV8Context context) {
             if (!browser.HasDocument || !frame.IsValid || !context.IsValid)
+                return;
+            // Only the app's own pages get the native plugins; a remote page reached by a link does not.
+            if (frame.Url == null || !frame.Url.StartsWith("dorvilio://"))
                 return;
 
             CefV8Value global = context.GetGlobal();
@@ -297,7 +302,7 @@ namespace XBook.Browser.Local
 
         protected override void OnBrowserDestroyed(CefBrowser browser)
         {
-            if(_browser.IsSame(browser))
+            if(browser.IsSame(_browser))
                 this._browser = null;
         }
 

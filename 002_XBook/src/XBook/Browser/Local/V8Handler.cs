@@ -107,6 +107,7 @@ namespace XBook.Browser.Local
             catch (System.Exception x)
             {
                 XBook.Lib.Log.log(string.Format("*-*Uncatch Exception:{0}:{1},{2}\r\n###$|{3}\r\n###$|StackTrace:\r\n{4}\r\n\r\n", service, action, callbackId, x.Message, x.StackTrace), "_plugin.txt");
+                exception = x.Message;
             }
 
             return true;
