@@ -3,7 +3,6 @@ using System.Drawing;
 using System.Drawing.Imaging;
 using System.IO;
 using System.IO.Compression;
-using System.Linq;
 using System.Net;
 using System.Threading;
 using XBook.Browser;
@@ -122,16 +121,8 @@ namespace XBook.Tests
             Assert.False(File.Exists(Data("avatars/u8.jpg")));
 
             // The server cannot be reached: the page still gets its answer.
-            var proxy = WebRequest.DefaultWebProxy;
-            WebRequest.DefaultWebProxy = new WebProxy("http://127.0.0.1:" + FreePort());
-            try
-            {
-                Assert.Contains("eval: window.cordova.callbackError('up3',{status:9,keepCallback:false,message:'上传图片失败'});", Prompt("UploadImage", "uploadAction", "up3", "[\"file:///avatar.png\",\"esb\",\"u9\",\"uuid\"]", "('up3'"));
-            }
-            finally
-            {
-                WebRequest.DefaultWebProxy = proxy;
-            }
+            ThroughProxy(FreePort(), () =>
+                Assert.Contains("eval: window.cordova.callbackError('up3',{status:9,keepCallback:false,message:'上传图片失败'});", Prompt("UploadImage", "uploadAction", "up3", "[\"file:///avatar.png\",\"esb\",\"u9\",\"uuid\"]", "('up3'")));
         }
 
         [Fact]
@@ -163,9 +154,9 @@ namespace XBook.Tests
             // A server that ignores the Range header sends the whole file, which replaces the partial one.
             byte[] whole = RandomFile(Data("books/d3.ebook"), 5000);
             File.WriteAllBytes(Path.Combine(FileSystem.BooksPath, "d3.ebook.partial"), new byte[1000]);
-            var proxy = WebRequest.DefaultWebProxy;
+            int port = FreePort();
             var noRanges = new HttpListener();
-            noRanges.Prefixes.Add("http://*:" + FreePort() + "/");
+            noRanges.Prefixes.Add("http://*:" + port + "/");
             noRanges.Start();
             noRanges.BeginGetContext(ar =>
             {
@@ -174,19 +165,14 @@ namespace XBook.Tests
                 response.OutputStream.Write(whole, 0, whole.Length);
                 response.Close();
             }, null);
-            WebRequest.DefaultWebProxy = new WebProxy(noRanges.Prefixes.First().Replace("*", "127.0.0.1"));
-            try
+            ThroughProxy(port, () =>
             {
                 Prompt("DownloadPlugin", "download", "dl5", DownloadArgs("d3"), "('dl5'");
                 string replaced = Path.Combine(FileSystem.BooksPath, "d3.ebook");
                 WaitUntil(() => File.Exists(replaced) ? "done" : null);
                 Assert.Equal(whole, File.ReadAllBytes(replaced));
-            }
-            finally
-            {
-                WebRequest.DefaultWebProxy = proxy;
-                noRanges.Stop();
-            }
+            });
+            noRanges.Stop();
         }
 
         [Fact]

@@ -95,6 +95,15 @@ namespace XBook.Tests
             return port;
         }
 
+        /// <summary>Runs the action with the program's requests sent to the loopback port, then points them back at the stand-in server.</summary>
+        public static void ThroughProxy(int port, Action action)
+        {
+            var proxy = System.Net.WebRequest.DefaultWebProxy;
+            System.Net.WebRequest.DefaultWebProxy = new System.Net.WebProxy("http://127.0.0.1:" + port);
+            try { action(); }
+            finally { System.Net.WebRequest.DefaultWebProxy = proxy; }
+        }
+
         /// <summary>xxtebook.db with the tables and columns the SQL in the code names.</summary>
         static void CreateAppDatabase()
         {
