@@ -1,6 +1,0 @@
-using Xilium.CefGlue;
-using XBook.Lib;
-
-namespace XBook.Browser.Local
-{
-}
