@@ -233,7 +233,7 @@ namespace XBook.Plugin
                 try
                 {
                     setPause();
-                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, 4), "", 0, out outvalue, out outexception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, Result.OK, 4), "", 0, out outvalue, out outexception);
 
                 }
                 catch (Exception ex2)
@@ -377,7 +377,7 @@ namespace XBook.Plugin
                         jw.Write(DownloadPlugin.FormatFileSize(TotalBytes), "fileSize");
                         jw.Write(DownloadPlugin.FormatFileSize(ReceivedBytes), "currSize");
                         jw.WriteObjectEnd();
-                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", PluginTaskInfo.CallbackID, 1, jw.ToString()), "", 0, out outvalue, out outexception);
+                        context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:true,message:{2}}});", PluginTaskInfo.CallbackID, Result.OK, jw.ToString()), "", 0, out outvalue, out outexception);
                         context.Exit();
                     }
                 });

@@ -75,7 +75,7 @@ namespace XBook.Plugin
                             if (dt != null && dt.Rows.Count > 0)
                             {
                                 Log.log("***6**\n");
-                                info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "已存在"), "", 0, out outvalue, out outexception);
+                                info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, "已存在"), "", 0, out outvalue, out outexception);
 
                             }
                             else
@@ -127,7 +127,7 @@ namespace XBook.Plugin
                                         {
                                             if (context2.IsValid && context2.Enter())
                                             {
-                                                context2.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, id), "", 0, out outvalue, out outexception);
+                                                context2.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.OK, id), "", 0, out outvalue, out outexception);
                                                 context2.Exit();
                                             }
                                         });
@@ -140,7 +140,7 @@ namespace XBook.Plugin
                                         {
                                             if (context.IsValid && context.Enter())
                                             {
-                                                context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "解压失败"), "", 0, out outvalue, out outexception);
+                                                context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, "解压失败"), "", 0, out outvalue, out outexception);
                                                 context.TryEval("console.log('storageAction'," + PluginBase.JSString(message + ", err:" + ex.Message + ", StackTrace:\r\n" + ex.StackTrace, "\"") + ")", "", 0, out outvalue, out outexception);
                                                 context.Exit();
                                             }
@@ -153,18 +153,18 @@ namespace XBook.Plugin
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "数据库打开失败"), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, "数据库打开失败"), "", 0, out outvalue, out outexception);
                         }
                     }
                     else
                     {
-                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
 
                     }
                 }
                 catch (Exception ex2)
                 {
-                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, "解压失败"), "", 0, out outvalue, out outexception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, "解压失败"), "", 0, out outvalue, out outexception);
                     info.Context.TryEval("console.log('storageAction'," + PluginBase.JSString(message + ", err:" + ex2.Message + ", StackTrace:\r\n" + ex2.StackTrace, "\"") + ")", "", 0, out outvalue, out outexception);
                 }
                 info.Context.Exit();

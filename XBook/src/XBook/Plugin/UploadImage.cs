@@ -66,7 +66,7 @@ namespace XBook.Plugin
                         Log.log(html);
                         if (!html.Contains("code"))
                         {
-                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                             info.Context.Exit();
                             return;
                         }
@@ -75,28 +75,28 @@ namespace XBook.Plugin
                         if (code.Trim() == "5000")
                         {
                             string html2 = json["avatar"].ToString();
-                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, PluginBase.JSString(html2, "'")), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, Result.OK, PluginBase.JSString(html2, "'")), "", 0, out outvalue, out outexception);
                         }else if (code.Trim() == "2000")
                         {
                             message = json["error"].ToString();
-                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                         }
                         else
                         {
-                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                         }
                         info.Context.Exit();
                     }
                     else
                     {
 
-                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                        info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                         info.Context.Exit();
                     }
                 }
                 catch (Exception)
                 {
-                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                     info.Context.Exit();
                 }
                

@@ -37,7 +37,7 @@ namespace XBook.Plugin
                         {
                             if (context.IsValid && context.Enter())
                             {
-                                info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, bookNumber), "", 0, out outvalue, out outexception);
+                                info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.OK, bookNumber), "", 0, out outvalue, out outexception);
                                 context.Exit();
                             }
                         });
@@ -46,7 +46,7 @@ namespace XBook.Plugin
             else
             {
                 message = "源数据库丢失";
-                info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+                info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
             }
             info.Context.Exit();
 
@@ -90,13 +90,13 @@ namespace XBook.Plugin
                 if (id > 0)
                 {
                     message = "args checked";
-                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 1, "内容" + id), "", 0, out outvalue, out outexception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.OK, "内容" + id), "", 0, out outvalue, out outexception);
                     info.Context.Exit();
                     return;
                 }
 
             }
-            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, 9, message), "", 0, out outvalue, out outexception);
+            info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
 
             info.Context.Exit();
         }

@@ -30,7 +30,7 @@ namespace XBook.Plugin
                 try
                 {
                     DownloadPlugin.setPause();
-                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, 1, 4), "", 0, out outvalue, out outexception);
+                    info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, Result.OK, 4), "", 0, out outvalue, out outexception);
 			
                 }
                 catch (Exception ex2)
