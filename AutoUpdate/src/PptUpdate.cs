@@ -96,11 +96,11 @@ namespace AutoUpdate
                     regSub = regCU.OpenSubKey(arrRegPath[i].ToString(), true);
                     if (regSub != null)
                     {
-                        string[] signNum = regSub.GetSubKeyNames();
+                        string[] subKeyNames = regSub.GetSubKeyNames();
                         regSub.Close();
-                        foreach (string j in signNum)
+                        foreach (string subKeyName in subKeyNames)
                         {
-                            regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
+                            regSub = regCU.OpenSubKey(basepath + "\\" + subKeyName, true);
                             string[] valueName = regSub.GetValueNames();
                             foreach (string name in valueName)
                             {
@@ -113,7 +113,7 @@ namespace AutoUpdate
                                     // survives the next clear.
                                     if (regSub.GetValue(name).ToString().ToLower() == "telvivik.mobileplatform.xxtmagazine")
                                     {
-                                        regCU.DeleteSubKeyTree(vstaBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vstaBaseRegPath + "\\" + subKeyName);
                                         // The key was just deleted, so stop reading its values.
                                         break;
                                     }
@@ -122,7 +122,7 @@ namespace AutoUpdate
                                 {
                                     if (regSub.GetValue(name).ToString().ToLower() == "xxtmagazine")
                                     {
-                                        regCU.DeleteSubKeyTree(vsBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vsBaseRegPath + "\\" + subKeyName);
                                         break;
                                     }
                                 }
@@ -133,7 +133,7 @@ namespace AutoUpdate
                                     // ignoring case.
                                     if (regSub.GetValue(name).ToString().ToLower() == "file:///c:/program files/dorvilio/ppt/xxtmagazine.vsto")
                                     {
-                                        regCU.DeleteSubKeyTree(vsiBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vsiBaseRegPath + "\\" + subKeyName);
                                         break;
                                     }
                                 }

@@ -91,11 +91,11 @@ namespace AutoUpdate
                 regSub = regCU.OpenSubKey(arrRegPath[i].ToString(), true);
                 if (regSub != null)
                 {
-                    string[] signNum = regSub.GetSubKeyNames();
+                    string[] subKeyNames = regSub.GetSubKeyNames();
                     regSub.Close();
-                    foreach (string j in signNum)
+                    foreach (string subKeyName in subKeyNames)
                     {
-                        regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
+                        regSub = regCU.OpenSubKey(basepath + "\\" + subKeyName, true);
                         string[] valueName = regSub.GetValueNames();
                         foreach (string name in valueName)
                         {
@@ -105,7 +105,7 @@ namespace AutoUpdate
                                 {
                                     // Logged at most once per subkey, because the break stops at
                                     // the first matching value.
-                                    log.Info(vstaBaseRegPath + "\\" + j + "未删除");
+                                    log.Info(vstaBaseRegPath + "\\" + subKeyName + "未删除");
                                     break;
                                 }
                             }
@@ -113,7 +113,7 @@ namespace AutoUpdate
                             {
                                 if (regSub.GetValue(name).ToString().ToLower() == "xxtpublisher")
                                 {
-                                    log.Info(vsBaseRegPath + "\\" + j + "未删除");
+                                    log.Info(vsBaseRegPath + "\\" + subKeyName + "未删除");
                                     break;
                                 }
                             }
@@ -121,7 +121,7 @@ namespace AutoUpdate
                             {
                                 if (regSub.GetValue(name).ToString().ToLower() == "file:///c:/program files/dorvilio/publisher/xxtpublisher.vsto")
                                 {
-                                    log.Info(vsiBaseRegPath + "\\" + j + "未删除");
+                                    log.Info(vsiBaseRegPath + "\\" + subKeyName + "未删除");
                                     break;
                                 }
                             }
@@ -167,11 +167,11 @@ namespace AutoUpdate
                     regSub = regCU.OpenSubKey(arrRegPath[i].ToString(), true);
                     if (regSub != null)
                     {
-                        string[] signNum = regSub.GetSubKeyNames();
+                        string[] subKeyNames = regSub.GetSubKeyNames();
                         regSub.Close();
-                        foreach (string j in signNum)
+                        foreach (string subKeyName in subKeyNames)
                         {
-                            regSub = regCU.OpenSubKey(basepath + "\\" + j, true);
+                            regSub = regCU.OpenSubKey(basepath + "\\" + subKeyName, true);
                             string[] valueName = regSub.GetValueNames();
                             foreach (string name in valueName)
                             {
@@ -182,7 +182,7 @@ namespace AutoUpdate
                                     // survives the next clear.
                                     if (regSub.GetValue(name).ToString().ToLower() == "telvivik.mobileplatform.xxtpublisher")
                                     {
-                                        regCU.DeleteSubKeyTree(vstaBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vstaBaseRegPath + "\\" + subKeyName);
                                         // The key was just deleted, so stop reading its values.
                                         break;
                                     }
@@ -191,7 +191,7 @@ namespace AutoUpdate
                                 {
                                     if (regSub.GetValue(name).ToString().ToLower() == "xxtpublisher")
                                     {
-                                        regCU.DeleteSubKeyTree(vsBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vsBaseRegPath + "\\" + subKeyName);
                                         break;
                                     }
                                 }
@@ -202,7 +202,7 @@ namespace AutoUpdate
                                     // case.
                                     if (regSub.GetValue(name).ToString().ToLower() == "file:///c:/program files/dorvilio/publisher/xxtpublisher.vsto")
                                     {
-                                        regCU.DeleteSubKeyTree(vsiBaseRegPath + "\\" + j);
+                                        regCU.DeleteSubKeyTree(vsiBaseRegPath + "\\" + subKeyName);
                                         break;
                                     }
                                 }

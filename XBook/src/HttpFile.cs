@@ -129,8 +129,7 @@ public class HttpFile : IDisposable
             // appended as a query string.
             if (RequestMethod.ToUpper() == "POST")
             {
-                byte[] byteArray = null;
-                byteArray = mRequestEncoding.GetBytes(rs.RequestData.ToString());
+                byte[] byteArray = mRequestEncoding.GetBytes(rs.RequestData.ToString());
                 Request = (HttpWebRequest)HttpWebRequest.Create(RequestURL);
                 Request.ContentLength = byteArray.Length;
                 Request.Method = RequestMethod;
@@ -399,18 +398,18 @@ public class HttpFile : IDisposable
             }
             
             RequestState rs = new RequestState();
-            FileStream uploadFile;
+            FileStream partialFile;
             try
             {
                 // Append creates the file or opens it at its end. Its length is the resume point,
                 // which is sent as a "bytes=N-" Range header.
-                uploadFile = new FileStream(_taskinfo.FullName + ".partial", FileMode.Append);
-                if (uploadFile.Length > 0)
+                partialFile = new FileStream(_taskinfo.FullName + ".partial", FileMode.Append);
+                if (partialFile.Length > 0)
                 {
-                    BytesDownload = uploadFile.Length;
-                    Request.AddRange(uploadFile.Length);
+                    BytesDownload = partialFile.Length;
+                    Request.AddRange(partialFile.Length);
                 }
-                rs.FileSaveStream = uploadFile;
+                rs.FileSaveStream = partialFile;
             }
             catch (Exception)
             {
@@ -710,14 +709,13 @@ public class HttpFile : IDisposable
             if (myResponseStream != null)
             {
 
-                const int buffersize = BUFFER_SIZE;
-                byte[] buffer = new byte[buffersize];
+                byte[] buffer = new byte[BUFFER_SIZE];
                 MemoryStream ms = new MemoryStream();
                 int mycount = myResponseStream.Read(buffer, 0, buffer.Length);
                 while (mycount > 0)
                 {
                     ms.Write(buffer, 0, mycount);
-                    mycount = myResponseStream.Read(buffer, 0, buffersize);
+                    mycount = myResponseStream.Read(buffer, 0, BUFFER_SIZE);
                 }
                 return ms; //新的解压后的值
             }

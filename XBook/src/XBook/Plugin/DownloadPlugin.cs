@@ -38,9 +38,9 @@ namespace XBook.Plugin
                     string FilePath = FileSystem.BooksPath;
 
                     //读取下载任务列表
-                    foreach (var task3 in conn.Query<DownloadTask>("select * from DownloadTask order by starttime"))
+                    foreach (var storedTask in conn.Query<DownloadTask>("select * from DownloadTask order by starttime"))
                     {
-                        DownloadTask task = task3.Clone();
+                        DownloadTask task = storedTask.Clone();
                         HttpFile httpFile = new HttpFile(new TaskInfo
                         {
                             ID = task.ID,
@@ -134,8 +134,8 @@ namespace XBook.Plugin
                             DownloadTask task = TaskList[id];
                             task.PluginTaskInfo = info;
                             task.IsCanceled = false;
-                            int num = task.HttpFile.DownloadFile();
-                            if (num == 2)
+                            int status = task.HttpFile.DownloadFile();
+                            if (status == 2)
                             {
                                 task.ReceivedBytes = (task.TotalBytes = new FileInfo(task.FullName).Length);
                                 task.ReportProgress();
@@ -156,51 +156,51 @@ namespace XBook.Plugin
                             FilePath = FilePath,
                             FileName = id + ".ebook"
                         });
-                        DownloadTask task2 = new DownloadTask(info);
-                        task2.ID = id;
-                        task2.Title = title;
-                        task2.URL = url;
-                        task2.FilePath = FilePath;
-                        task2.FileName = id + ".ebook";
-                        task2.HttpFile = httpFile;
+                        DownloadTask newTask = new DownloadTask(info);
+                        newTask.ID = id;
+                        newTask.Title = title;
+                        newTask.URL = url;
+                        newTask.FilePath = FilePath;
+                        newTask.FileName = id + ".ebook";
+                        newTask.HttpFile = httpFile;
                    
 
-                        conn.Insert(task2);  // in case of force killing, the task is kept in the download database
+                        conn.Insert(newTask);  // in case of force killing, the task is kept in the download database
 
-                        TaskList.Add(task2);
+                        TaskList.Add(newTask);
                         httpFile.DownloadProgressChanged += delegate (object obj, DownloadProgressChangedEventArgs arg)
                         {
-                            task2.IsError = arg.IsError;
-                            if (!task2.IsError)
+                            newTask.IsError = arg.IsError;
+                            if (!newTask.IsError)
                             {
-                                int percent = task2.PercentComplete;
-                                task2.IsCanceled = arg.IsCanceled;
-                                task2.IsComplete = arg.IsComplete;
-                                task2.ReceivedBytes = arg.ReceivedBytes;
-                                task2.TotalBytes = arg.TotalBytes;
-                                task2.StartTime = arg.StartTime;
+                                int percent = newTask.PercentComplete;
+                                newTask.IsCanceled = arg.IsCanceled;
+                                newTask.IsComplete = arg.IsComplete;
+                                newTask.ReceivedBytes = arg.ReceivedBytes;
+                                newTask.TotalBytes = arg.TotalBytes;
+                                newTask.StartTime = arg.StartTime;
                                 if (!arg.IsCanceled)
                                 {
-                                    if (percent != task2.PercentComplete)
+                                    if (percent != newTask.PercentComplete)
                                     {
-                                        task2.ReportProgress();
-                                        conn.Update(task2);
+                                        newTask.ReportProgress();
+                                        conn.Update(newTask);
                                     }
                                     if (arg.ReceivedBytes == arg.TotalBytes)
                                     {
-                                        TaskList.Remove(task2);
-                                        conn.Delete(task2);
+                                        TaskList.Remove(newTask);
+                                        conn.Delete(newTask);
                                     }
                                 }
                             }
                         };
-                        int num2 = httpFile.DownloadFile();
-                        if (num2 != 0 && num2 == 2)
+                        int newStatus = httpFile.DownloadFile();
+                        if (newStatus == 2)
                         {
-                            task2.ReceivedBytes = (task2.TotalBytes = new FileInfo(task2.FullName).Length);
-                            task2.ReportProgress();
-                            TaskList.Remove(task2);
-                            conn.Delete(task2);
+                            newTask.ReceivedBytes = (newTask.TotalBytes = new FileInfo(newTask.FullName).Length);
+                            newTask.ReportProgress();
+                            TaskList.Remove(newTask);
+                            conn.Delete(newTask);
                         }
                     }
                 }
@@ -261,7 +261,7 @@ namespace XBook.Plugin
             }
             if (fileSize >= 1073741824L)
             {
-                return string.Format("{0:########0.00} GB", (double)fileSize / 1.073741824E+09);
+                return string.Format("{0:########0.00} GB", (double)fileSize / 1073741824.0);
             }
             if (fileSize >= 1048576L)
             {

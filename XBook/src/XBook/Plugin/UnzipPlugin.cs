@@ -92,11 +92,11 @@ namespace XBook.Plugin
                                     try
                                     {
                                         FastZip fz = new FastZip();
-                                        string path2 = path + ".ebook";
+                                        string ebookFile = path + ".ebook";
                                         string target = path;
 
-                                        checkEntries(path2, target);
-                                        fz.ExtractZip(path2, target, "");
+                                        checkEntries(ebookFile, target);
+                                        fz.ExtractZip(ebookFile, target, "");
 
                                         //** decompression completed **
                                         string bookDB = FileSystem.Combine(path, "assets/www/content/magazine.db");
@@ -122,13 +122,12 @@ namespace XBook.Plugin
                                         // 将已解压完的文件删除
                                         FileSystem.DeleteFile(path + ".ebook");
 
-                                        CefV8Context context = info.Context;
-                                        V8Task.Execute(context, context2 =>
+                                        V8Task.Execute(info.Context, context =>
                                         {
-                                            if (context2.IsValid && context2.Enter())
+                                            if (context.IsValid && context.Enter())
                                             {
-                                                context2.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.OK, id), "", 0, out outvalue, out outexception);
-                                                context2.Exit();
+                                                context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.OK, id), "", 0, out outvalue, out outexception);
+                                                context.Exit();
                                             }
                                         });
                                        

@@ -61,21 +61,21 @@ namespace XBook.Plugin
                         
                         Log.log("9");
                         
-                        string html = sendHttpRequest("http://api.example/index.php/avatar/uploadavatar",nc,filenc);
+                        string response = sendHttpRequest("http://api.example/index.php/avatar/uploadavatar",nc,filenc);
                         
-                        Log.log(html);
-                        if (!html.Contains("code"))
+                        Log.log(response);
+                        if (!response.Contains("code"))
                         {
                             info.Context.TryEval(string.Format("window.cordova.callbackError('{0}',{{status:{1},keepCallback:false,message:'{2}'}});", info.CallbackID, Result.NOT_FOUND_ERR, message), "", 0, out outvalue, out outexception);
                             info.Context.Exit();
                             return;
                         }
-                        JsonData json = JsonMapper.ToObject(html);
+                        JsonData json = JsonMapper.ToObject(response);
                         string code = json["code"].ToString();
                         if (code.Trim() == "5000")
                         {
-                            string html2 = json["avatar"].ToString();
-                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, Result.OK, PluginBase.JSString(html2, "'")), "", 0, out outvalue, out outexception);
+                            string avatar = json["avatar"].ToString();
+                            info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", info.CallbackID, Result.OK, PluginBase.JSString(avatar, "'")), "", 0, out outvalue, out outexception);
                         }else if (code.Trim() == "2000")
                         {
                             message = json["error"].ToString();
@@ -118,9 +118,9 @@ namespace XBook.Plugin
                     g.DrawImage(originalImg, 0, 0, width, height);
 
                     System.Drawing.Imaging.ImageCodecInfo[] imageEncoders = System.Drawing.Imaging.ImageCodecInfo.GetImageEncoders();
-                    System.Drawing.Imaging.EncoderParameters encooderParameters = new System.Drawing.Imaging.EncoderParameters(1);
-                    encooderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)100);
-                    bitmap.Save(savedPath, imageEncoders[1], encooderParameters);
+                    System.Drawing.Imaging.EncoderParameters encoderParameters = new System.Drawing.Imaging.EncoderParameters(1);
+                    encoderParameters.Param[0] = new System.Drawing.Imaging.EncoderParameter(System.Drawing.Imaging.Encoder.Quality, (long)100);
+                    bitmap.Save(savedPath, imageEncoders[1], encoderParameters);
                 }
             }
             catch (Exception)
