@@ -83,8 +83,6 @@ namespace XBook.Lib
 		public static byte[] GetBytes(Message m)
 		{
 			COPYDATASTRUCT cds = (COPYDATASTRUCT)m.GetLParam(typeof(COPYDATASTRUCT));
-			DataType type = (DataType)(int)cds.dwData;
-
 			byte[] data = new byte[cds.cbData];
 			Marshal.Copy(cds.lpData, data, 0, data.Length);
 			return data;

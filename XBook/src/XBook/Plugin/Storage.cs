@@ -99,7 +99,7 @@ namespace XBook.Plugin
                 sqliteCommand.CommandText = query;
                 sqliteCommand.Connection = this._conn;
                 sqliteCommand.CommandType = CommandType.Text;
-                return (T)((object)sqliteCommand.ExecuteScalar());
+                return (T)sqliteCommand.ExecuteScalar();
             }
         }
     }

@@ -7,7 +7,6 @@ using LitJson;
 using XBook.Lib;
 using System.Data.SQLite;
 using SharpZipLib.Zip;
-using System.Diagnostics;
 
 namespace XBook.Plugin
 {

@@ -44,10 +44,8 @@ namespace XBook.Browser.Local
             if (form.Visible)
             {
                 form.TopMost = true;
-                if (!(form.TopMost = false))
-                {
-                    return;
-                }
+                form.TopMost = false;
+                return;
             }
             form.Text = "阅读";
             form.Show();
