@@ -115,8 +115,8 @@ namespace XBook.Lib
 			string fileDir = FileSystem.Combine(FileSystem.AppDataPath, "www/content/version");
 			if (Directory.Exists(fileDir))
 			{
-				var direction = new DirectoryInfo(fileDir);
-				FileInfo[] files = direction.GetFiles();
+				var directory = new DirectoryInfo(fileDir);
+				FileInfo[] files = directory.GetFiles();
 				if (files.Length == 0)
 				{
 					return ;

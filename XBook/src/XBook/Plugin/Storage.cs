@@ -296,67 +296,67 @@ namespace XBook.Plugin
                     {
                         msg = "args checked";
                         IxvarioSqlConnection db = Connections[dbname];
-                        JsonWriter _jsonwriter = new JsonWriter();
+                        JsonWriter jsonWriter = new JsonWriter();
                         if (string.IsNullOrEmpty(bookid))
                         {
-                            _jsonwriter.WriteObjectStart();
-                            _jsonwriter.Write(execid, "id");
-                            _jsonwriter.WritePropertyName("data");
+                            jsonWriter.WriteObjectStart();
+                            jsonWriter.Write(execid, "id");
+                            jsonWriter.WritePropertyName("data");
                         }
-                        _jsonwriter.WriteArrayStart();
+                        jsonWriter.WriteArrayStart();
                         DataTable dt = db.Query(query, QueryArgs(data[2]));
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {
-                                _jsonwriter.WriteObjectStart();
+                                jsonWriter.WriteObjectStart();
                                 for (int j = 0; j < dt.Columns.Count; j++)
                                 {
-                                    object val1 = dt.Rows[i][j];
-                                    if (val1 == null || val1 is DBNull)
+                                    object cell = dt.Rows[i][j];
+                                    if (cell == null || cell is DBNull)
                                     {
-                                        _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((string)null, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is string)
+                                    if (cell is string)
                                     {
-                                        _jsonwriter.Write((string)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((string)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is int)
+                                    if (cell is int)
                                     {
-                                        _jsonwriter.Write((int)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((int)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is float)
+                                    if (cell is float)
                                     {
-                                        _jsonwriter.Write((double)((float)val1), dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((double)((float)cell), dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is long)
+                                    if (cell is long)
                                     {
-                                        _jsonwriter.Write((long)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((long)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is double)
+                                    if (cell is double)
                                     {
-                                        _jsonwriter.Write((double)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((double)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
                                 }
-                                _jsonwriter.WriteObjectEnd();
+                                jsonWriter.WriteObjectEnd();
                             }
                         }
-                        _jsonwriter.WriteArrayEnd();
+                        jsonWriter.WriteArrayEnd();
                         msg = "data ok";
                         if (string.IsNullOrEmpty(bookid))
                         {
-                            _jsonwriter.WriteObjectEnd();
+                            jsonWriter.WriteObjectEnd();
                             info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", new object[]
                             {
                         info.CallbackID,
                         Result.OK,
-                        _jsonwriter
+                        jsonWriter
                             }), string.Empty, 0, out val, out ex);
                         }
                         else
@@ -364,7 +364,7 @@ namespace XBook.Plugin
                             info.Context.TryEval(string.Format("window.cordova.require('cordova/plugin/android/storage').completeQuery('{0}',{1});", new object[]
                             {
                         execid,
-                        _jsonwriter
+                        jsonWriter
                             }), string.Empty, 0, out val, out ex);
                         }
 
@@ -447,77 +447,77 @@ namespace XBook.Plugin
                     {
                         msg = "args checked";
                         IxvarioSqlConnection db = Connections[bookid];
-                        JsonWriter _jsonwriter = new JsonWriter();
+                        JsonWriter jsonWriter = new JsonWriter();
                         if (string.IsNullOrEmpty(bookid))
                         {
-                            _jsonwriter.WriteObjectStart();
-                            _jsonwriter.Write(execid, "id");
-                            _jsonwriter.WritePropertyName("data");
+                            jsonWriter.WriteObjectStart();
+                            jsonWriter.Write(execid, "id");
+                            jsonWriter.WritePropertyName("data");
                         }
-                        _jsonwriter.WriteArrayStart();
+                        jsonWriter.WriteArrayStart();
                         DataTable dt = db.Query(query, QueryArgs(data[2]));
                         if (dt != null && dt.Rows.Count > 0)
                         {
                             for (int i = 0; i < dt.Rows.Count; i++)
                             {
-                                _jsonwriter.WriteObjectStart();
+                                jsonWriter.WriteObjectStart();
                                 for (int j = 0; j < dt.Columns.Count; j++)
                                 {
-                                    object val1 = dt.Rows[i][j];
-                                    if (val1 == null || val1 is DBNull)
+                                    object cell = dt.Rows[i][j];
+                                    if (cell == null || cell is DBNull)
                                     {
-                                        _jsonwriter.Write((string)null, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((string)null, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is string)
+                                    if (cell is string)
                                     {
-                                        _jsonwriter.Write((string)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((string)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is float)
+                                    if (cell is float)
                                     {
-                                        _jsonwriter.Write((double)((float)val1), dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((double)((float)cell), dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is long)
+                                    if (cell is long)
                                     {
-                                        _jsonwriter.Write((long)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((long)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is int)
+                                    if (cell is int)
                                     {
-                                        _jsonwriter.Write((int)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((int)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is short)
+                                    if (cell is short)
                                     {
-                                        _jsonwriter.Write((int)((short)val1), dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((int)((short)cell), dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is byte)
+                                    if (cell is byte)
                                     {
-                                        _jsonwriter.Write(((byte)val1).ToString(), dt.Columns[j].ColumnName);
+                                        jsonWriter.Write(((byte)cell).ToString(), dt.Columns[j].ColumnName);
                                         continue;
                                     }
-                                    if (val1 is double)
+                                    if (cell is double)
                                     {
-                                        _jsonwriter.Write((double)val1, dt.Columns[j].ColumnName);
+                                        jsonWriter.Write((double)cell, dt.Columns[j].ColumnName);
                                         continue;
                                     }
                                 }
-                                _jsonwriter.WriteObjectEnd();
+                                jsonWriter.WriteObjectEnd();
                             }
                         }
-                        _jsonwriter.WriteArrayEnd();
+                        jsonWriter.WriteArrayEnd();
                         msg = "data ok";
                         if (string.IsNullOrEmpty(bookid))
                         {
-                            _jsonwriter.WriteObjectEnd();
+                            jsonWriter.WriteObjectEnd();
                             info.Context.TryEval(string.Format("window.cordova.callbackSuccess('{0}',{{status:{1},keepCallback:false,message:{2}}});", new object[]
                             {
                         info.CallbackID,
                         Result.OK,
-                        _jsonwriter
+                        jsonWriter
                             }), string.Empty, 0, out val, out ex);
                         }
                         else
@@ -525,7 +525,7 @@ namespace XBook.Plugin
                             info.Context.TryEval(string.Format("window.websql.completeQuery('{0}',{1});", new object[]
                             {
                         execid,
-                        _jsonwriter
+                        jsonWriter
                             }), string.Empty, 0, out val, out ex);
                         }
 

@@ -24,9 +24,9 @@ namespace XBook.Plugin
                 Console.WriteLine("context is invalid");
                 return;
             }
-            string outdata = FileSystem.Combine(FileSystem.WWWPath, "content/xxtebook.db");//源数据库路径
+            string sourceDB = FileSystem.Combine(FileSystem.WWWPath, "content/xxtebook.db");//源数据库路径
              string message = "true";
-            bool success = File.Exists(outdata);
+            bool success = File.Exists(sourceDB);
 
             info.Context.Enter();
             if (success)

@@ -206,9 +206,9 @@ namespace XBook.Browser.Local
             {
                 if (request.Url.EndsWith(".epub"))
                 {
-                    var v = CefProcessMessage.Create("download");
-                    v.Arguments.SetString(0, request.Url);
-                    browser.SendProcessMessage(CefProcessId.Browser, v);
+                    var message = CefProcessMessage.Create("download");
+                    message.Arguments.SetString(0, request.Url);
+                    browser.SendProcessMessage(CefProcessId.Browser, message);
                     return true;
                 }
                 else if (request.Url.EndsWith(".zip"))
